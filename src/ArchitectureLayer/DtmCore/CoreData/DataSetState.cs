@@ -1,0 +1,12 @@
+namespace TechnologicalKernel.DtmCore
+{
+    internal enum DataSetState
+    {
+        Null,
+        Default,
+        ValidModified,
+        InvalidModified,
+        AllDataLoaded,
+        Zombie
+    }
+}

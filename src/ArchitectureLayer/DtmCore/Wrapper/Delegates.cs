@@ -1,0 +1,14 @@
+using KernelInterfaces.Architecture;
+using KernelInterfaces.Techno;
+
+namespace TechnologicalKernel.DtmCore
+{
+    internal delegate bool InitializeDel(ITechnoLayer technoLayer, IRemoteInformationProvider remoteInfoProvider, string pathToArchitecture);
+    internal delegate bool InitFromDataDel(ITechnoLayer technoLayer, IRemoteInformationProvider remoteInfoProvider, string storedData, string pathToArchitecture);
+    internal delegate void PrepareToReleaseDel();
+    internal delegate IInformationsProvider GetInformationProviderDel();
+    internal delegate IInternalServicesProvider GetServiceProviderDel();
+    internal delegate string GetDataToSave();
+    internal delegate bool SetDataToSave(string dataToLoad);
+    internal delegate IAKUIMessaging GetUIMessengerProviderDel();
+}

@@ -1,0 +1,9 @@
+namespace TechnologicalKernel.DtmCore
+{
+    public enum StorageState
+    {
+        Null,
+        Persistent,
+        Transient,
+    }
+}

@@ -1,0 +1,8 @@
+namespace EDSParser.Output
+{
+    internal enum SignalType
+    {
+        Input,
+        Output,
+    }
+}

@@ -1,0 +1,7 @@
+namespace TechnologicalKernel.Information
+{
+    internal enum InformationFormatId
+    {
+        PropertyList
+    }
+}

@@ -1,0 +1,10 @@
+namespace TechnologicalKernel
+{
+    public enum ErrorLevel
+    {
+        None,
+        Warning,
+        SaveAndUnload,
+        FatalError
+    }
+}
