@@ -5,7 +5,8 @@ using Jigfdt.Fdt100;
 using System.Text;
 using KernelInterfaces.Architecture;
 using System.Runtime.InteropServices;
-using Tools.Xml;
+using Reading = TechnologicalKernel.Shared.CommonTools;
+using Writing = TechnologicalKernel.Shared.CommonTools;
 using System.Collections.Generic;
 using CommonTools.IO;
 using TechnologicalKernel.DtmCore;
@@ -322,7 +323,7 @@ namespace TechnologicalKernel
 
       switch (eventId) {
         case "OnProgress":
-          XmlReader reader = Tools.Xml.Reading.CreateXmlReader(
+          XmlReader reader = Reading.CreateXmlReader(
                                 eventArgs, true, true, true);
           reader.ReadToFollowing("OnProgress");
           string percentStr = reader.GetAttribute("percent");
@@ -346,7 +347,7 @@ namespace TechnologicalKernel
           break;
 
         case "SaveRequest":
-          XmlReader reader1 = Tools.Xml.Reading.CreateXmlReader(eventArgs, true, true, true);
+          XmlReader reader1 = Reading.CreateXmlReader(eventArgs, true, true, true);
           reader1.ReadToFollowing("SaveRequest");
           bool saveInstant = bool.Parse(reader1.GetAttribute("saveNow"));
           if (saveInstant) {
@@ -392,7 +393,7 @@ namespace TechnologicalKernel
       string errorMessage = null;
 
       XmlReader reader = 
-        Tools.Xml.Reading.CreateXmlReader(xmlError, true, true, true);
+        Reading.CreateXmlReader(xmlError, true, true, true);
 
       if (reader.ReadToFollowing("ErrorOccuredArgs")) {    
         errorMessage = reader.GetAttribute("message");
@@ -401,7 +402,9 @@ namespace TechnologicalKernel
       return errorMessage;
     }
 
-    public static void _ThrowError(int errorLevel, string message) {}
+    public static void _ThrowError(int errorLevel, string message) {
+      Trace.WriteLine("KI error, level " + errorLevel + " : " + message);
+    }
 
     public void SetSupportedFdtDtmVersion(string fdtVersion) {
       supportedFdtVersion = fdtVersion; 
@@ -438,17 +441,17 @@ namespace TechnologicalKernel
       x.LoadXml(importArgs);
       if (x.DocumentElement != null) {
         if (x.DocumentElement.Name != "ImportArg") {
-          XmlWriter writer1 = Tools.Xml.Writing.CreateXmlWriter(true, true, sb);
-          Tools.Xml.Writing.StartBuffer(writer1, "ImportArg", null);
+          XmlWriter writer1 = Writing.CreateXmlWriter(true, sb);
+          Writing.StartBuffer(writer1, "ImportArg", null);
           writer1.WriteAttributeString(IMPORT_EXPORT_FORMATID_ARGS, importFormat);
           writer1.WriteRaw(x.DocumentElement.OuterXml);
-          Tools.Xml.Writing.CloseBuffer(writer1);
+          Writing.CloseBuffer(writer1);
         }
         else {
           sb = new StringBuilder(importArgs);
         }
       }
-      XmlReader reader = Tools.Xml.Reading.CreateXmlReader(
+      XmlReader reader = Reading.CreateXmlReader(
         ExecuteInternalServiceInThreadOfFDT(
         "Import", sb.ToString(), false), true, true, true);
 
@@ -469,11 +472,11 @@ namespace TechnologicalKernel
       x.LoadXml(importArgs);
       if (x.DocumentElement != null) {
         if (x.DocumentElement.Name != "ImportArg") {
-          XmlWriter writer1 = Tools.Xml.Writing.CreateXmlWriter(true, true, sb);
-          Tools.Xml.Writing.StartBuffer(writer1, "ImportArg", null);
+          XmlWriter writer1 = Writing.CreateXmlWriter(true, sb);
+          Writing.StartBuffer(writer1, "ImportArg", null);
           writer1.WriteAttributeString(IMPORT_EXPORT_FORMATID_ARGS, importFormat);
           writer1.WriteRaw(x.DocumentElement.OuterXml);
-          Tools.Xml.Writing.CloseBuffer(writer1);
+          Writing.CloseBuffer(writer1);
         }
         else {
           sb = new StringBuilder(importArgs);
@@ -483,7 +486,7 @@ namespace TechnologicalKernel
           sb = new StringBuilder(CommonTools.IO.FilesManager.Decompress(sb.ToString()));
         }
       }
-      XmlReader reader = Tools.Xml.Reading.CreateXmlReader(ExecuteInternalServiceInThreadOfFDT("GetImportExportFormat",
+      XmlReader reader = Reading.CreateXmlReader(ExecuteInternalServiceInThreadOfFDT("GetImportExportFormat",
                                   sb.ToString(), false), true, true, true);
       
       reader.ReadToFollowing("ImportFormat");
@@ -517,13 +520,13 @@ namespace TechnologicalKernel
 
       StringBuilder exportArgsSb = new StringBuilder();
       XmlWriter exportArgsWriter =
-        Tools.Xml.Writing.CreateXmlWriter(true, true, exportArgsSb);
-      Tools.Xml.Writing.StartBuffer(exportArgsWriter, "ExportArg", null);
+        Writing.CreateXmlWriter(true, exportArgsSb);
+      Writing.StartBuffer(exportArgsWriter, "ExportArg", null);
       exportArgsWriter.WriteAttributeString(
         IMPORT_EXPORT_FORMATID_ARGS, fileFormat);
-      Tools.Xml.Writing.CloseBuffer(exportArgsWriter);
+      Writing.CloseBuffer(exportArgsWriter);
 
-      XmlReader retReader = Tools.Xml.Reading.CreateXmlReader(
+      XmlReader retReader = Reading.CreateXmlReader(
         ExecuteInternalService(
         "Export", exportArgsSb.ToString(), false), true, true, true);
       retReader.ReadToFollowing("ExportRet");
@@ -544,19 +547,19 @@ namespace TechnologicalKernel
       bool ret = false;
       StringBuilder setLanguageArgsSb = new StringBuilder();
       XmlWriter setLanguageArgsWriter =
-        Tools.Xml.Writing.CreateXmlWriter(true, true, setLanguageArgsSb);
-      Tools.Xml.Writing.StartBuffer(setLanguageArgsWriter,
+        Writing.CreateXmlWriter(true, setLanguageArgsSb);
+      Writing.StartBuffer(setLanguageArgsWriter,
         "SetCurrentLanguageArgs", null);
       setLanguageArgsWriter.WriteAttributeString("languageId",
         languageId.ToString());
-      Tools.Xml.Writing.CloseBuffer(setLanguageArgsWriter);
+      Writing.CloseBuffer(setLanguageArgsWriter);
       
       string result = ExecuteInternalService(
         "SetCurrentLanguage", setLanguageArgsSb.ToString(), false);
       if (!string.IsNullOrEmpty(result)) {
         XmlReader retReader =
-          Tools.Xml.Reading.CreateXmlReader(result, true, true, true);
-        Tools.Xml.Reading.ReadToMandatoryElement(retReader,
+          Reading.CreateXmlReader(result, true, true, true);
+        Reading.ReadToMandatoryElement(retReader,
           "SetCurrentLanguageRet");
         ret = bool.Parse(retReader.GetAttribute("accepted"));
       }
@@ -615,8 +618,8 @@ namespace TechnologicalKernel
       }
 
       StringBuilder resultSb = new StringBuilder();
-      XmlWriter resultWriter = Tools.Xml.Writing.CreateXmlWriter(true, true, resultSb);
-      Tools.Xml.Writing.StartBuffer(resultWriter, "CetControlModificationNotification", null);
+      XmlWriter resultWriter = Writing.CreateXmlWriter(true, resultSb);
+      Writing.StartBuffer(resultWriter, "CetControlModificationNotification", null);
       resultWriter.WriteStartElement("Modificationtype");
       resultWriter.WriteAttributeString("dtmId", systemTag);
       resultWriter.WriteStartElement("IoVariableTagRename");
@@ -638,7 +641,7 @@ namespace TechnologicalKernel
       resultWriter.WriteAttributeString("value", "true");
       resultWriter.WriteEndElement();
       resultWriter.WriteEndElement();
-      Tools.Xml.Writing.CloseBuffer(resultWriter);
+      Writing.CloseBuffer(resultWriter);
       return resultSb.ToString();
     }
 

@@ -1,6 +1,5 @@
 using Jigfdt.Fdt100;
 using TechnologicalKernel.Shared;
-using Tools.Xml;
 using KernelInterfaces.Architecture;
 using System.Globalization;
 using CommonTools.IO;

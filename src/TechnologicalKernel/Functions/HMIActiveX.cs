@@ -270,6 +270,21 @@ namespace TechnologicalKernel.Functions
 
             private delegate bool ReleasingDelegate();
 
+            /// <summary>
+            /// Releases the embedded screen.
+            /// </summary>
+            /// <returns>true if the screen is released.</returns>
+            private bool ReleaseScreen()
+            {
+                if (embeddedScreen != null)
+                {
+                    Controls.Remove(embeddedScreen);
+                    embeddedScreen.Dispose();
+                    embeddedScreen = null;
+                }
+                return embeddedScreen == null;
+            }
+
             public void OnReadyToRelease()
             {
                 iHmiManager.Release();

@@ -7,7 +7,7 @@ using System.Xml;
 
 using KernelInterfaces;
 
-using Tools.Xml;
+using Reading = TechnologicalKernel.Shared.CommonTools;
 using CommonTools.IO;
 
 
@@ -147,6 +147,12 @@ namespace TechnologicalKernel
 				throw new XmlException("Buffer is not consistent with the schema './data/Schemas/CommonFmk/Interface_CF_TL/ErrorOccuredArgs.xsd'");
 		}
 
+		// The maker's errors come in the kernel's own ErrorOccuredArgs form.
+		private string _ToFdtZallanexError(IList<string> inputData)
+		{
+			return ToFdtStdError(inputData);
+		}
+
 		// FDTDocumentInfo schema
 		//
 
@@ -222,7 +228,7 @@ namespace TechnologicalKernel
 				using (XmlReader inputBufferReader =
 					Reading.CreateXmlReader(filesManager, dtmDataToPrint,
 					                               false, false, true,
-                                                   Path.Combine(filesManager.DataFolderAbsolutePath, ".\\data\\Schemas\\DtmFmk\\Interface_DD_TL\\DDTechnoInt\\Services\\Internal\\App\\GetDataToPrintRet.xsd")))
+                                                   Path.Combine(filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/Internal/App/GetDataToPrintRet.xsd")))
 				{
 					while (inputBufferReader.ReadToFollowing("DataToPrint"))
 					{
@@ -436,7 +442,7 @@ namespace TechnologicalKernel
 
 				using (XmlReader inputBufferReader =
 					Reading.CreateXmlReader(filesManager, dtmDataToPrint, false, false, true,
-                                                Path.Combine(filesManager.DataFolderAbsolutePath, ".\\data\\Schemas\\DtmFmk\\Interface_DD_TL\\DDTechnoInt\\Services\\Internal\\App\\GetDataToPrintRet.xsd")))
+                                                Path.Combine(filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/Internal/App/GetDataToPrintRet.xsd")))
 				{
 					while (inputBufferReader.ReadToFollowing("DataToPrint"))
 					{
@@ -551,7 +557,7 @@ namespace TechnologicalKernel
 				XmlReader inputBufferReader =
 					Reading.CreateXmlReader(filesManager, dtmDataToPrint,
 					                               false, false, true,
-                                                   Path.Combine(filesManager.DataFolderAbsolutePath, ".\\data\\Schemas\\DtmFmk\\Interface_DD_TL\\DDTechnoInt\\Services\\Internal\\App\\GetDataToPrintRet.xsd"));
+                                                   Path.Combine(filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/Internal/App/GetDataToPrintRet.xsd"));
 
 				while (inputBufferReader.ReadToFollowing("DataToPrint"))
 				{

@@ -6,8 +6,8 @@ using System.Threading;
 using System.Xml;
 using Jigfdt.Fdt100;
 using KernelInterfaces.Architecture;
-using Tools.Exceptions;
-using Tools.Xml;
+using Reading = TechnologicalKernel.Shared.CommonTools;
+using Writing = TechnologicalKernel.Shared.CommonTools;
 
 namespace TechnologicalKernel.Communication
 {
@@ -227,7 +227,7 @@ namespace TechnologicalKernel.Communication
 
 			if(File.Exists(path))
             {
-				XmlReader protocolConnectionInfo = Tools.Xml.Reading.CreateXmlReaderFromFile(path, true, true);
+				XmlReader protocolConnectionInfo = Reading.CreateXmlReader(File.ReadAllText(path), true, true, true);
 				res = SetDefaultTransferInfo(protocolConnectionInfo);
 				protocolConnectionInfo.Close();
 			}
@@ -247,7 +247,7 @@ namespace TechnologicalKernel.Communication
 			
 			if(inputReader.Name != "TransferConfig")
 			{
-				Tools.Xml.Reading.ReadToMandatoryElement(inputReader, "TransferConfig");
+				Reading.ReadToMandatoryElement(inputReader, "TransferConfig");
 				
 				// Default Retry Number
 				String did = inputReader.GetAttribute("DefaultRetryNumber");
@@ -428,7 +428,7 @@ namespace TechnologicalKernel.Communication
 			}
 			else
 			{
-				XmlReader fdtReader = Tools.Xml.Reading.CreateXmlReader(fdtResponse, true, true, true);
+				XmlReader fdtReader = Reading.CreateXmlReader(fdtResponse, true, true, true);
 
 				// Aller à la racine
 				fdtReader.ReadToFollowing("FDT");
@@ -442,11 +442,11 @@ namespace TechnologicalKernel.Communication
 				if(fdtReader.Name == "fdt:CommunicationError")
 				{
 					StringBuilder parameter = new StringBuilder();
-					XmlWriter writer = Tools.Xml.Writing.CreateXmlWriter(true, true, parameter);
-					Tools.Xml.Writing.StartBuffer(writer, "ComError", null);
-					Tools.Xml.Writing.CopyAnAttribute(fdtReader, writer, "communicationError", "errorType");
-					Tools.Xml.Writing.CopyAnAttributeIfExists(fdtReader, writer, "descriptor", "description");
-					Tools.Xml.Writing.CloseBuffer(writer);
+					XmlWriter writer = Writing.CreateXmlWriter(true, parameter);
+					Writing.StartBuffer(writer, "ComError", null);
+					Writing.CopyAnAttribute(fdtReader, writer, "communicationError", "errorType");
+					Writing.CopyAnAttributeIfExists(fdtReader, writer, "descriptor", "description");
+					Writing.CloseBuffer(writer);
 					
 					res = parameter.ToString();
 				}
@@ -468,7 +468,7 @@ namespace TechnologicalKernel.Communication
 			}
 			else
 			{
-				XmlReader reader = Tools.Xml.Reading.CreateXmlReader(fdtError, true, true, true);
+				XmlReader reader = Reading.CreateXmlReader(fdtError, true, true, true);
 				
 				if(reader.ReadToFollowing("fdt:CommunicationError"))
 				{

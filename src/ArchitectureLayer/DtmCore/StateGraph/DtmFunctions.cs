@@ -39,6 +39,10 @@ namespace TechnologicalKernel.DtmCore
         SetParameters,
         SetLanguage,
         OnAbort,
-        GetChannels
+        GetChannels,
+        SetData,
+        CancelQueuedCommunications,
+        SetTimeout,
+        DisconnectRequest
     }
 }

@@ -3,7 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Text;
 using System.Xml;
-using Tools.Xml;
+using Writing = TechnologicalKernel.Shared.CommonTools;
 
 
 namespace TechnologicalKernel.Communication.Protocols

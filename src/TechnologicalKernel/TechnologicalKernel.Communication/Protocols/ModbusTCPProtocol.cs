@@ -4,8 +4,6 @@ namespace TechnologicalKernel.Communication.Protocols
     using System.Collections.Generic;
     using System.Xml;
     using TechnologicalKernel.Shared;
-    using TechnologicalKernel.Exceptions;
-    using FilesManager;
     using KernelInterfaces.Architecture;
 
     internal class ModbusTCPProtocol : Protocol

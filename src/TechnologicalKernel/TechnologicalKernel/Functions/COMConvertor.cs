@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using KernelInterfaces.Datatypes;
-using KernelInterfaces.Functions;
 using KernelInterfaces.Techno;
 using CommonTools.IO;
 using System.Xml;
@@ -322,15 +320,15 @@ namespace TechnologicalKernel.Functions
             string elemName;
             if (isEmbedded)
             {
-                inputReader = CommonTools.CreateXmlReader(this._filesManager,
+                inputReader = CommonTools.CreateXmlReader(this.filesManager,
                                                               ps3OpenScreenrequest, true, true, true,
-                                                              new string[] { System.IO.Path.Combine(this._filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/External/HMI/OpenScreenInEmbbeddedWindowArgs.xsd") });
+                                                              new string[] { System.IO.Path.Combine(this.filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/External/HMI/OpenScreenInEmbbeddedWindowArgs.xsd") });
                 elemName = FunctionsFormatId.OpenScreenInEmbbeddedWindowArgs.ToString();
             }
             else
             {
-                inputReader = CommonTools.CreateXmlReader(this._filesManager, ps3OpenScreenrequest, true, true, true,
-                                                              new string[] { System.IO.Path.Combine(this._filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/External/HMI/OpenScreenInModalWindowArgs.xsd") });
+                inputReader = CommonTools.CreateXmlReader(this.filesManager, ps3OpenScreenrequest, true, true, true,
+                                                              new string[] { System.IO.Path.Combine(this.filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/External/HMI/OpenScreenInModalWindowArgs.xsd") });
                 elemName = FunctionsFormatId.OpenScreenInModalWindowArgs.ToString();
             }
 
@@ -376,9 +374,9 @@ namespace TechnologicalKernel.Functions
         }
         private string GetFdtOpenScreenMessageRequest(string ps3OpenScreenMessage)
         {
-            XmlReader inputReader = CommonTools.CreateXmlReader(this._filesManager,
+            XmlReader inputReader = CommonTools.CreateXmlReader(this.filesManager,
                                                               ps3OpenScreenMessage, true, true, true,
-                                                              new string[] { System.IO.Path.Combine(this._filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/External/HMI/OpenScreenMessageInModalWindowArgs.xsd") });
+                                                              new string[] { System.IO.Path.Combine(this.filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/External/HMI/OpenScreenMessageInModalWindowArgs.xsd") });
             string elemName = FunctionsFormatId.OpenScreenMessageInModalWindowArgs.ToString();
 
             StringBuilder soutputBuilder = new StringBuilder();
@@ -470,8 +468,8 @@ namespace TechnologicalKernel.Functions
             }
             else
             {
-                XmlReader ps3Reader = CommonTools.CreateXmlReader(this._filesManager, inputData[0], true, true, true,
-                                                                  new string[] { System.IO.Path.Combine(this._filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/Internal/App/GetFunctionsRet.xsd") });
+                XmlReader ps3Reader = CommonTools.CreateXmlReader(this.filesManager, inputData[0], true, true, true,
+                                                                  new string[] { System.IO.Path.Combine(this.filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/Internal/App/GetFunctionsRet.xsd") });
                 ps3Reader.ReadToFollowing("ProvidedFunctions");
 
                 StringBuilder soutputBuilder = new StringBuilder();

@@ -4,10 +4,8 @@ using System.Xml;
 using System.IO;
 using System.Text;
 using TechnologicalKernel.Shared;
-using TechnologicalKernel.Communication.Data;
-using TechnologicalKernel.Communication.Steps;
-using Tools.Xml;
-using Tools.Data;
+using Reading = TechnologicalKernel.Shared.CommonTools;
+using Writing = TechnologicalKernel.Shared.CommonTools;
 using EDSParser.EDS;
 using EDSParser;
 using CommonTools.IO;
@@ -177,7 +175,6 @@ namespace TechnologicalKernel.Communication.Protocols
             StringBuilder sb = new StringBuilder();
             XmlWriter outputWriter = Writing.CreateXmlWriter(
                 /* buffer mode */ true,
-                /* saveXmlReaders */ true,
                 sb);
 
             Writing.StartBuffer(outputWriter, FDT_ROOT_ELT, O_COCOM_SCHEMA, this.dataTypeSchemaNS);
@@ -299,7 +296,6 @@ namespace TechnologicalKernel.Communication.Protocols
             StringBuilder sb = new StringBuilder();
             XmlWriter outputWriter = Writing.CreateXmlWriter(
                 /* buffer mode */ true,
-                /* saveXmlReaders */ true,
                 sb);
 
             Writing.StartBuffer(outputWriter, FDT_ROOT_ELT, O_COCOM_SCHEMA, dataTypeSchemaNS);
@@ -326,7 +322,6 @@ namespace TechnologicalKernel.Communication.Protocols
             StringBuilder sb = new StringBuilder();
             XmlWriter writer = Writing.CreateXmlWriter(
                 /* buffer mode */ true,
-                /* saveXmlReaders */ true,
                 sb);
 
             writer.WriteStartElement("CANDisconnectResponse");
@@ -350,7 +345,6 @@ namespace TechnologicalKernel.Communication.Protocols
             StringBuilder sb = new StringBuilder();
             XmlWriter outputWriter = Writing.CreateXmlWriter(
                 /* buffer mode */ true,
-                /* saveXmlReaders */ true,
                 sb);
 
             Writing.StartBuffer(outputWriter, "Abort", O_COCOM_SCHEMA);
@@ -381,7 +375,6 @@ namespace TechnologicalKernel.Communication.Protocols
             StringBuilder sb = new StringBuilder();
             XmlWriter outputWriter = Writing.CreateXmlWriter(
                 /* buffer mode */ true,
-                /* saveXmlReaders */ true,
                 sb);
 
             Writing.StartBuffer(outputWriter, FDT_ROOT_ELT, O_COCOM_SCHEMA, dataTypeSchemaNS);
@@ -441,7 +434,6 @@ namespace TechnologicalKernel.Communication.Protocols
             StringBuilder sb = new StringBuilder();
             XmlWriter outputWriter = Writing.CreateXmlWriter(
                 /* buffer mode */ true,
-                /* saveXmlReaders */ true,
                 sb);
 
             Writing.StartBuffer(outputWriter, "CANSDODownloadResponse", null);
@@ -468,7 +460,6 @@ namespace TechnologicalKernel.Communication.Protocols
             StringBuilder sb = new StringBuilder();
             XmlWriter outputWriter = Writing.CreateXmlWriter(
                 /* buffer mode */ true,
-                /* saveXmlReaders */ true,
                 sb);
 
             Writing.StartBuffer(outputWriter, FDT_ROOT_ELT, O_COCOM_SCHEMA, dataTypeSchemaNS);
@@ -520,7 +511,6 @@ namespace TechnologicalKernel.Communication.Protocols
             StringBuilder sb = new StringBuilder();
             XmlWriter outputWriter = Writing.CreateXmlWriter(
                 /* buffer mode */ true,
-                /* saveXmlReaders */ true,
                 sb);
 
             Writing.StartBuffer(

@@ -3,7 +3,8 @@ using System.Xml;
 using System.Collections.Generic;
 using System.Text;
 using CommonTools.IO;
-using Tools.Xml;
+using Reading = TechnologicalKernel.Shared.CommonTools;
+using Writing = TechnologicalKernel.Shared.CommonTools;
 
 namespace TechnologicalKernel.Communication
 {
@@ -106,7 +107,7 @@ namespace TechnologicalKernel.Communication
 			outputWriter.WriteAttributeString("writeAccess", _NS_FDT_DATATYPES_SCHEMA, "1");
 			
 			string protocolId = null;
-            XmlReader inputReader = Tools.Xml.Reading.CreateXmlReader(ps3ConnectionInfo, true, true, true);
+            XmlReader inputReader = Reading.CreateXmlReader(ps3ConnectionInfo, true, true, true);
 			bool channelExists = false;
 			while(inputReader.ReadToFollowing("Protocol"))
 			{
@@ -126,7 +127,7 @@ namespace TechnologicalKernel.Communication
 			{
 				outputWriter.WriteStartElement("ChannelReferences", _NS_FDT_DATATYPES_SCHEMA);
 				protocolId = null;
-				inputReader = Tools.Xml.Reading.CreateXmlReader(ps3ConnectionInfo, true, true, true);
+				inputReader = Reading.CreateXmlReader(ps3ConnectionInfo, true, true, true);
 				while(inputReader.ReadToFollowing("Protocol"))
 				{
 					protocolId = inputReader.GetAttribute("id");
@@ -143,7 +144,7 @@ namespace TechnologicalKernel.Communication
 				}
 				outputWriter.WriteEndElement();
 			}
-			inputReader = Tools.Xml.Reading.CreateXmlReader(ps3ConnectionInfo, true, true, true);
+			inputReader = Reading.CreateXmlReader(ps3ConnectionInfo, true, true, true);
 			while(inputReader.ReadToFollowing("Protocol"))
 			{
 				protocolId = inputReader.GetAttribute("id");
@@ -237,7 +238,7 @@ namespace TechnologicalKernel.Communication
 			if (inputReader.ReadToFollowing("OnlineCompareResult"))
 			{
                 inputReader.ReadStartElement();
-				XmlWriter writer = Writing.CreateXmlWriter(true, true, builder);
+				XmlWriter writer = Writing.CreateXmlWriter(true, builder);
 				KeyValuePair<string, string> pair = new KeyValuePair<string, string>(_NS_FDT_PREFIX, _NS_FDT_DATATYPES_SCHEMA);
 				Writing.StartBuffer(writer, "FDT", "x-schema:DTMOnlineCompareSchema.xml", pair);
 				switch (inputReader.Name)
@@ -318,7 +319,7 @@ namespace TechnologicalKernel.Communication
 			string connectionId = arguments[0];
 
             StringBuilder builder = new StringBuilder(100);
-            XmlWriter writer = Writing.CreateXmlWriter(true, true, builder);
+            XmlWriter writer = Writing.CreateXmlWriter(true, builder);
             Writing.StartBuffer(writer, "OnConnectionAbortedArgs", null);
             writer.WriteAttributeString("connectionId", connectionId);
             Writing.CloseBuffer(writer);

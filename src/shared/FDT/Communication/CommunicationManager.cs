@@ -7,7 +7,7 @@ using CommonTools.IO;
 using Jigfdt.Fdt100;
 using TechnologicalKernel.Communication.Protocols;
 using TechnologicalKernel.DtmCore;
-using Tools.Xml;
+using Reading = TechnologicalKernel.Shared.CommonTools;
 
 namespace TechnologicalKernel.Communication
 {

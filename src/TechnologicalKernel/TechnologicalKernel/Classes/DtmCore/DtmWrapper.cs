@@ -20,7 +20,8 @@ using UIMessagesLibrary;
 using UIMessagesLibrary.UISpecificMessages;
 using KernelInterfaces.Architecture;
 using ZallanexElectric.Cet.FrameDtm;
-using Tools.Xml;
+using Reading = TechnologicalKernel.Shared.CommonTools;
+using Writing = TechnologicalKernel.Shared.CommonTools;
 using KernelInterfaces.Techno;
 using ZallanexPrivateControlInterface.Interop;
 
@@ -136,6 +137,7 @@ namespace TechnologicalKernel.DtmCore
             this.allowedDtmFunctions[(int)DtmState.Up, (int)DtmFunctions.ComLoad] = DtmState.ExistingCreated;
 
             this.allowedDtmFunctions[(int)DtmState.NewCreated, (int)DtmFunctions.Environment] = DtmState.NewEnabled;
+            this.allowedDtmFunctions[(int)DtmState.NewCreated, (int)DtmFunctions.Environment2] = DtmState.NewEnabled;
             this.allowedDtmFunctions[(int)DtmState.NewCreated, (int)DtmFunctions.PrivateDialogEnabled] = DtmState.NewEnabled;
 
             this.allowedDtmFunctions[(int)DtmState.NewEnabled, (int)DtmFunctions.InitNew] = DtmState.Running;
@@ -147,6 +149,7 @@ namespace TechnologicalKernel.DtmCore
             this.allowedDtmFunctions[(int)DtmState.NewEnabled, (int)DtmFunctions.Config] = DtmState.NewEnabled;
             
             this.allowedDtmFunctions[(int)DtmState.ExistingCreated, (int)DtmFunctions.Environment] = DtmState.Running;
+            this.allowedDtmFunctions[(int)DtmState.ExistingCreated, (int)DtmFunctions.Environment2] = DtmState.Running;
             this.allowedDtmFunctions[(int)DtmState.ExistingCreated, (int)DtmFunctions.PrivateDialogEnabled] = DtmState.Running;
 
             //running
@@ -198,8 +201,8 @@ namespace TechnologicalKernel.DtmCore
             this.allowedDtmFunctions[(int)DtmState.GoingOffline, (int)DtmFunctions.CancelQueuedCommunications] = DtmState.GoingOffline;
             this.allowedDtmFunctions[(int)DtmState.GoingOffline, (int)DtmFunctions.SetSystemGuiLabel] = DtmState.GoingOffline;
             this.allowedDtmFunctions[(int)DtmState.GoingOffline, (int)DtmFunctions.GetChannels] = DtmState.GoingOffline;
-            this.allowedDtmFunctions[(int)DtmState.GoingOffline, (int)DtmFunctions.GoOfflineFinished] = DtmState.CommunicationSet;
-            this.allowedDtmFunctions[(int)DtmState.GoingOffline, (int)DtmFunctions.CommunicationAborted] = DtmState.CommunicationSet;
+            this.allowedDtmFunctions[(int)DtmState.GoingOffline, (int)DtmFunctions.DisconnectSucceeded] = DtmState.CommunicationSet;
+            this.allowedDtmFunctions[(int)DtmState.GoingOffline, (int)DtmFunctions.OnAbort] = DtmState.CommunicationSet;
             this.allowedDtmFunctions[(int)DtmState.GoingOffline, (int)DtmFunctions.SetTimeout] = DtmState.CommunicationSet;
             this.allowedDtmFunctions[(int)DtmState.GoingOffline, (int)DtmFunctions.CancelAction] = DtmState.GoingOffline;
             this.allowedDtmFunctions[(int)DtmState.GoingOffline, (int)DtmFunctions.SetParameters] = DtmState.GoingOffline;
@@ -222,7 +225,7 @@ namespace TechnologicalKernel.DtmCore
             this.allowedDtmFunctions[(int)DtmState.Online, (int)DtmFunctions.DownloadRequest] = DtmState.Online;
             this.allowedDtmFunctions[(int)DtmState.Online, (int)DtmFunctions.UploadRequest] = DtmState.Online;
             this.allowedDtmFunctions[(int)DtmState.Online, (int)DtmFunctions.GetDeviceIdentificationInformation] = DtmState.Online;
-            this.allowedDtmFunctions[(int)DtmState.Online, (int)DtmFunctions.GoOfflineRequest] = DtmState.GoingOffline;
+            this.allowedDtmFunctions[(int)DtmState.Online, (int)DtmFunctions.Disconnecting] = DtmState.GoingOffline;
             this.allowedDtmFunctions[(int)DtmState.Online, (int)DtmFunctions.SetTimeout] = DtmState.CommunicationSet;
             this.allowedDtmFunctions[(int)DtmState.Online, (int)DtmFunctions.CancelAction] = DtmState.Online;
             this.allowedDtmFunctions[(int)DtmState.Online, (int)DtmFunctions.SetParameters] = DtmState.Online;
@@ -245,8 +248,8 @@ namespace TechnologicalKernel.DtmCore
             this.allowedDtmFunctions[(int)DtmState.GoingOnline, (int)DtmFunctions.GetDeviceIdentificationInformation] = DtmState.GoingOnline;
             this.allowedDtmFunctions[(int)DtmState.GoingOnline, (int)DtmFunctions.DownloadRequest] = DtmState.GoingOnline;
             this.allowedDtmFunctions[(int)DtmState.GoingOnline, (int)DtmFunctions.UploadRequest] = DtmState.GoingOnline;
-            this.allowedDtmFunctions[(int)DtmState.GoingOnline, (int)DtmFunctions.EstablishedCommunication] = DtmState.Online; 
-            this.allowedDtmFunctions[(int)DtmState.GoingOnline, (int)DtmFunctions.GoOnlineFailed] = DtmState.CommunicationSet;
+            this.allowedDtmFunctions[(int)DtmState.GoingOnline, (int)DtmFunctions.ConnectSucceeded] = DtmState.Online; 
+            this.allowedDtmFunctions[(int)DtmState.GoingOnline, (int)DtmFunctions.ConnectFailed] = DtmState.CommunicationSet;
             this.allowedDtmFunctions[(int)DtmState.GoingOnline, (int)DtmFunctions.SetTimeout] = DtmState.CommunicationSet;
             this.allowedDtmFunctions[(int)DtmState.GoingOnline, (int)DtmFunctions.CancelAction] = DtmState.GoingOnline;
             this.allowedDtmFunctions[(int)DtmState.GoingOnline, (int)DtmFunctions.SetParameters] = DtmState.GoingOnline;
@@ -274,7 +277,7 @@ namespace TechnologicalKernel.DtmCore
             this.allowedDtmFunctions[(int)DtmState.CommunicationSet, (int)DtmFunctions.DownloadRequest] = DtmState.CommunicationSet;
             this.allowedDtmFunctions[(int)DtmState.CommunicationSet, (int)DtmFunctions.UploadRequest] = DtmState.CommunicationSet;
             this.allowedDtmFunctions[(int)DtmState.CommunicationSet, (int)DtmFunctions.Config] = DtmState.CommunicationSet;
-            this.allowedDtmFunctions[(int)DtmState.CommunicationSet, (int)DtmFunctions.GoOnlineRequest] = DtmState.GoingOnline;
+            this.allowedDtmFunctions[(int)DtmState.CommunicationSet, (int)DtmFunctions.Connecting] = DtmState.GoingOnline;
             this.allowedDtmFunctions[(int)DtmState.CommunicationSet, (int)DtmFunctions.SetTimeout] = DtmState.CommunicationSet;
             this.allowedDtmFunctions[(int)DtmState.CommunicationSet, (int)DtmFunctions.CancelAction] = DtmState.CommunicationSet;
             this.allowedDtmFunctions[(int)DtmState.CommunicationSet, (int)DtmFunctions.SetParameters] = DtmState.CommunicationSet;
@@ -722,7 +725,7 @@ namespace TechnologicalKernel.DtmCore
         private string CreateDtmStateBuffer(DtmState previousState, DtmState newState, string errorMessage)
         {
             StringBuilder buffer = new StringBuilder();
-            XmlWriter xmlWriter = Writing.CreateXmlWriter(true, true, buffer);
+            XmlWriter xmlWriter = Writing.CreateXmlWriter(true, buffer);
 
             KeyValuePair<string, string> fdtDataTypesSchemaNamespace = new KeyValuePair<string, string>("fdt", "x-schema:FDTDataTypesSchema.xml");
             Writing.StartBuffer(xmlWriter, "FDT", "x-schema:DTMStateSchema.xml", new KeyValuePair<string, string>[] { fdtDataTypesSchemaNamespace });
@@ -867,6 +870,55 @@ namespace TechnologicalKernel.DtmCore
             this.managers.Add(this.functionManager);
             this.managers.Add(this.communicationManager);
             this.InitEventsServiceExecutor();
+        }
+
+        public bool Environment(string systemTag, IFdtContainer container)
+        {
+            return this.SetEnvironment(DtmFunctions.Environment, systemTag, container, new FdtDtmVersion(1, 2, 0, 0));
+        }
+
+        public bool Environment2(string systemTag, IFdtContainer container, string frameInfo)
+        {
+            return this.SetEnvironment(DtmFunctions.Environment2, systemTag, container, this.GetFdtVersionFromDTMEnvironmentSchema(frameInfo));
+        }
+
+        private bool SetEnvironment(DtmFunctions function, string systemTag, IFdtContainer container, FdtDtmVersion fdtVersion)
+        {
+            bool environmentSet = CanLaunchFunction(function);
+            if (environmentSet)
+            {
+                this.systemTag = systemTag;
+                this.fdtContainer = container;
+                this.dtmEvents = container as IDtmEvents;
+                this.dtmEvents2 = container as IDtmEvents2;
+
+                this.LoadConfigFile();
+                this.InstanciateManagers(systemTag, container, fdtVersion);
+                this.archiLayer = this.LoadAKByReflection();
+                if (this.isLoaded)
+                {
+                    environmentSet = this.archiLayer.InitFromData(this, this.informationManager, this.dataToLoad, this.archiLayerPath);
+                }
+                else
+                {
+                    environmentSet = this.archiLayer.Initialize(this, this.informationManager, this.archiLayerPath);
+                }
+                this.archiLayer.ArchitectureUpdated += this.OnArchitectureUpdated;
+
+                this.servicesProvider = this.archiLayer.GetServiceProvider();
+                this.informationsProvider = this.archiLayer.GetInformationProvider();
+                this.uiMessenger = this.archiLayer.GetUIMessengerProvider();
+                this.akMessager = this.uiMessenger as IMessageExecutor;
+                foreach (FdtDtmInterfaceManager manager in this.managers)
+                {
+                    manager.SetIntServicesProvider(this.servicesProvider);
+                    manager.SetAKMessnger(this.akMessager);
+                }
+                this.informationManager.SetInformationProvider(this.informationsProvider);
+
+                ApplyNewStateFromDtmFunction(function);
+            }
+            return environmentSet;
         }
 
         // techno layer implementation ... 

@@ -5,7 +5,6 @@ namespace TechnologicalKernel.Communication.Protocols
     using System.Text;
     using System.IO;
     using System.Xml;
-    using Tools.ExceptionHandling.Exceptions;
     using TechnologicalKernel.Shared;
     using CommonTools.IO;
 
@@ -341,7 +340,7 @@ namespace TechnologicalKernel.Communication.Protocols
             XmlWriter outputWriter = CommonTools.CreateXmlWriter(true, output);
             CommonTools.StartBuffer(outputWriter, "MBAddress", null);
             outputWriter.WriteAttributeString("protocolId", protocolId);
-            Tools.Xml.Writing.CopyAnAttribute(fdtConnectionInfo, outputWriter, "slaveAddress", "address");
+            Shared.CommonTools.CopyAnAttribute(fdtConnectionInfo, outputWriter, "slaveAddress", "address");
             CommonTools.CloseBuffer(outputWriter);
             return output.ToString();
         }

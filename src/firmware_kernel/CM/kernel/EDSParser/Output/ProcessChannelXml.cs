@@ -1,4 +1,4 @@
-using CommonTools.Log;
+using Writing = TechnologicalKernel.Shared.CommonTools;
 using EDSParser.EDS;
 using System;
 using System.Collections.Generic;
@@ -203,9 +203,9 @@ namespace EDSParser.Output
             mappedObject.AddLinkedProcessChannel(fdtId);
 
             StringBuilder outputBuffer = new StringBuilder();
-            XmlWriter outputWriter = Tools.Xml.Writing.CreateXmlWriter(true, true, outputBuffer);
+            XmlWriter outputWriter = Writing.CreateXmlWriter(true, outputBuffer);
 
-            Tools.Xml.Writing.StartBuffer(outputWriter, "FDT", "FDTCANopenChannelParameterSchema",
+            Writing.StartBuffer(outputWriter, "FDT", "FDTCANopenChannelParameterSchema",
                 fdtDataTypeSchemaNS,
                 appIdSchemaNS,
                 xdrSchemaNS,
@@ -245,7 +245,7 @@ namespace EDSParser.Output
 
             outputWriter.WriteEndElement();
 
-            Tools.Xml.Writing.CloseBuffer(outputWriter);
+            Writing.CloseBuffer(outputWriter);
             processChannelsBuffers.Add(fdtId, outputBuffer.ToString());
         }
     }

@@ -8,14 +8,15 @@ using EDSParser.EDS;
 
 using TechnologicalKernel.Shared;
 
-using FilesManager;
 
-using Tools.Xml;
+using Writing = TechnologicalKernel.Shared.CommonTools;
 
 using Tools;
 
 namespace TechnologicalKernel.Communication.Protocols
 {
+    using CommonTools = TechnologicalKernel.Shared.CommonTools;
+
     internal class CANopenProtocol : Protocol
     {
         #region Commands
@@ -171,7 +172,7 @@ namespace TechnologicalKernel.Communication.Protocols
            
             StringBuilder sb = new StringBuilder();
 
-            XmlWriter writer = Writing.CreateXmlWriter(true, true, sb);
+            XmlWriter writer = Writing.CreateXmlWriter(true, sb);
 
             Writing.StartBuffer(writer, "GetParameters", null);
 

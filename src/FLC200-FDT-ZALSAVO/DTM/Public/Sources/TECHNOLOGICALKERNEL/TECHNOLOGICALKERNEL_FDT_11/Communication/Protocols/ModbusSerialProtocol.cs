@@ -1,12 +1,13 @@
 using System.Collections.Generic;
 using System.Xml;
 
-using FilesManager;
 
 using TechnologicalKernel.Shared;
 
 namespace TechnologicalKernel.Communication.Protocols
 {
+    using CommonTools = TechnologicalKernel.Shared.CommonTools;
+
     internal class ModbusSerialProtocol : Protocol
     {
         private delegate string ComRequestExecutor(string argument);
