@@ -2,7 +2,8 @@
 // It answers each internal service from a description file, one reply per service id:
 //   <AK>
 //     <Service id="GetDeviceInfo"><GetDeviceInfoRet name="Drive" /></Service>
-//     <Service id="ManageItemListService" arg="Read">...</Service>   (object[] overload, keyed by its first argument)
+//     <Service id="GetSupporteddevices" arg="59629a40">...</Service> (only for arguments that hold the arg text;
+//                                                                      the object[] overload matches its first argument)
 //     <Information id="Speed" value="1500" />                        (information list)
 //   </AK>
 // An unknown service gets <Error type="notSupported" />. A Set-style service keeps its argument for the matching Get
@@ -93,11 +94,11 @@ namespace AK
                 kept["Get" + serviceId.Substring(3)] = arguments;
             }
             string keptValue;
-            if (Service(serviceId, null) == null && kept.TryGetValue(serviceId, out keptValue))
+            if (Service(serviceId, arguments) == null && kept.TryGetValue(serviceId, out keptValue))
             {
                 return keptValue;
             }
-            return Reply(serviceId, null);
+            return Reply(serviceId, arguments);
         }
 
         public object[] ExecuteInternalService(string serviceId, params object[] arguments)
@@ -130,7 +131,7 @@ namespace AK
         private XElement Service(string serviceId, string argument)
         {
             return description.Elements("Service").FirstOrDefault(s => (string)s.Attribute("id") == serviceId
-                && (argument == null || s.Attribute("arg") == null || (string)s.Attribute("arg") == argument));
+                && (s.Attribute("arg") == null || (argument != null && argument.Contains((string)s.Attribute("arg")))));
         }
 
         private void Record(string call, string arguments)

@@ -109,14 +109,14 @@ namespace Hosts
                             new XElement(Fdt + "CommunicationData", new XAttribute("byteArray", Objects[ObjectAddress(request)])));
                     case "SDODownloadRequest":
                         string address = ObjectAddress(request);
-                        if (!Objects.ContainsKey(address)) throw new KeyNotFoundException(address);
+                        if (!Objects.ContainsKey(address)) throw new KeyNotFoundException();
                         Objects[address] = (string)request.Element(Fdt + "CommunicationData").Attribute("byteArray");
                         return new XElement("SDODownloadResponse", reference);
                 }
             }
-            catch (KeyNotFoundException e)
+            catch (KeyNotFoundException)
             {
-                return Error("The device does not hold the address " + e.Message);
+                return Error("The device does not hold the address");
             }
             return Error("The device does not serve " + request.Name.LocalName);
         }
@@ -124,7 +124,7 @@ namespace Hosts
         private void Write(int start, string values)
         {
             string[] words = values.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            if (Enumerable.Range(start, words.Length).Any(a => !Registers.ContainsKey(a))) throw new KeyNotFoundException(start.ToString());
+            if (Enumerable.Range(start, words.Length).Any(a => !Registers.ContainsKey(a))) throw new KeyNotFoundException();
             for (int i = 0; i < words.Length; i++) Registers[start + i] = words[i];
         }
 

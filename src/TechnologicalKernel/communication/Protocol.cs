@@ -351,7 +351,7 @@ namespace TechnologicalKernel.Communication
 			r.errorDesc = String.Empty;
 
 			// Tableau contenant les conditions d'attente
-			EventWaitHandle[] waitHandles = {currentRequestParams.requestFinished, currentRequestParams.requestFinished};
+			EventWaitHandle[] waitHandles = {currentRequestParams.requestFinished, connectionAborted};
 			
 			currentRequestParams.startRequest.Set();
 

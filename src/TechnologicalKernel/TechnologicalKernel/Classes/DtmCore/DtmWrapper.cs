@@ -1582,6 +1582,10 @@ namespace TechnologicalKernel.DtmCore
                 if ((this.userLevel != null) && (this.userLevel != USER_LEVEL_OBSERVER))
                 {
                     isOK = communicationManager.SetParameters(fdtXmlDocument);
+                    if (isOK)
+                    {
+                        ApplyNewStateFromDtmFunction(DtmFunctions.SetData);
+                    }
                     ApplyNewDataSetStateFromFunction(DtmFunctions.SetParameters);
                     CurrentStorageState = StorageState.Transient;
                     coreManager.SaveBeforeRelease = true;

@@ -24,6 +24,7 @@ namespace TechnologicalKernel.Communication.Protocols
         public const string PROTOCOL_ID = "5acf9421-8950-4d76-845d-0dba019a4944";
         public const string CONNECT_ID_REQUEST = "CANConnectRequest";
         public const string DISCONNECT_ID_REQUEST = "CANDisconnectRequest";
+        public const string ABORT_REQUEST = "CANAbortRequest";
         public const string SDO_DOWNLOAD_REQUEST = "CANSDODownloadRequest";
         public const string SDO_DOWNLOAD_RES = "SDODownloadResponse";
         public const string SDO_UPLOAD_RES = "SDOUploadResponse";
@@ -52,6 +53,7 @@ namespace TechnologicalKernel.Communication.Protocols
             this.executors.Add(DISCONNECT_ID_REQUEST, this.DoDisconnect);
             this.executors.Add(SDO_DOWNLOAD_REQUEST, this.DoTransaction);
             this.executors.Add(SDO_UPLOAD_REQUEST, this.DoTransaction);
+            this.executors.Add(ABORT_REQUEST, this.DoAbort);
             this.edsChanged = false;
             
             this.communicationManager = communicationManager;
