@@ -98,6 +98,7 @@ namespace TechnologicalKernel.Communication
             {
             	dtmWrapper.ApplyNewDataSetStateFromFunction(DtmFunctions.UploadRequest);
             	dtmWrapper.CurrentStorageState = StorageState.Transient;
+            	dtmWrapper.FunctionAskToSave(DtmFunctions.UploadRequest);
             }
 
             try
