@@ -1,7 +1,8 @@
 // Does the FDT frame's part: creates the DTM, hands it the frame stand-in and runs a script of calls.
 // Usage: FrameHost [script] [--ak description.xml] [--bag bag.xml]
 //   Each script line is a method name and its arguments; "@path" stands for the text of a file, "quoted words" for one argument,
-//   and SetCommunication takes a bus category (ModbusSerial, ModbusTCP, CANopen or its id) for a communication DTM stand-in.
+//   SetCommunication takes a bus category (ModbusSerial, ModbusTCP, CANopen or its id) for a communication DTM stand-in,
+//   and "Wait ms" lets a window or an asynchronous event show.
 //   The bag file, when it exists, is loaded (Load) instead of InitNew(); the script's Save writes it.
 using System;
 using System.Collections.Generic;
@@ -68,6 +69,11 @@ namespace FrameHost
             string name = words[0];
             List<string> arguments = words.Skip(1).Select(w => w.StartsWith("@") ? File.ReadAllText(w.Substring(1)) : w).ToList();
 
+            if (name == "Wait")
+            {
+                System.Threading.Thread.Sleep(int.Parse(arguments[0]));
+                return;
+            }
             if (name == "Save")
             {
                 dtm.Save(bag, true, true);

@@ -68,7 +68,7 @@ namespace AK
 
         public IInternalServicesProvider GetServiceProvider() { return this; }
 
-        public IAKUIMessaging GetUIMessengerProvider() { return null; }
+        public IAKUIMessaging GetUIMessengerProvider() { return new UiMessenger(this); }
 
         public string GetDataToSave()
         {

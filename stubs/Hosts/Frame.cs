@@ -63,8 +63,9 @@ namespace Hosts
         public string UserDialog(string systemTag, string userMessage)
         {
             Answer("UserDialog", systemTag, userMessage);
-            XElement message = XElement.Parse(userMessage).DescendantsAndSelf().FirstOrDefault(e => e.Name.LocalName == "FDTUserMessage");
-            return message == null ? string.Empty : (string)message.Attributes().FirstOrDefault(a => a.Name.LocalName == "messageDefault");
+            XElement message = XElement.Parse(userMessage).DescendantsAndSelf().First(e => e.Name.LocalName == "FDTUserMessage");
+            return new XElement("FDT", new XElement("FDTUserMessage", new XAttribute("resultMessage", (string)message.Attribute("messageDefault")),
+                new XAttribute("resultStatus", "ok"))).ToString();
         }
 
         public IDtm GetDtmForSystemTag(string systemTag)

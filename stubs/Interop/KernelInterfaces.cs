@@ -72,9 +72,9 @@ namespace KernelInterfaces.Techno
         bool UnsubscribeToRemoteInformationChange(string domainId, string infoId);
     }
 
-    [Serializable] public class UiRequestMessage { }
-    [Serializable] public class UiResponseMessage { }
-    [Serializable] public class UiEventMessage { }
+    [Serializable] public class UiRequestMessage { public string Content; }
+    [Serializable] public class UiResponseMessage { public string Content; }
+    [Serializable] public class UiEventMessage { public string Content; }
 
     public delegate void DtmEventOccuredEventHandler(UiEventMessage[] events);
 

@@ -575,7 +575,8 @@ namespace TechnologicalKernel.Functions
                     OnWindowclosed(windows[invokeId], null);
                     windows.Remove(invokeId);
                     exited = true;
-                    currentThreadApplication.Join();
+                    if (currentThreadApplication != Thread.CurrentThread)
+                        currentThreadApplication.Join();
                     currentThreadApplication = null;
                 }
             }

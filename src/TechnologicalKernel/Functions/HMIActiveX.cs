@@ -20,7 +20,7 @@ using IDTMUIMessaging;
 
 namespace TechnologicalKernel.Functions
 {
-    [ComVisible(true)]
+    [ComVisible(true), Guid("6d3e8f52-4b1a-4c7e-9f0d-2a5c7b9e4d13")]
     public partial class HMIActiveX : UserControl, IDtmActiveXControl, IScreenContainer, ICetDtmActiveX, ICetPropertyServer, ICetEventable
     {
         #region Properties.

@@ -146,6 +146,7 @@ namespace TechnologicalKernel.DtmCore
             this.allowedDtmFunctions[(int)DtmState.NewEnabled, (int)DtmFunctions.GetFunctions] = DtmState.NewEnabled;
             this.allowedDtmFunctions[(int)DtmState.NewEnabled, (int)DtmFunctions.SetLanguage] = DtmState.NewEnabled;
             this.allowedDtmFunctions[(int)DtmState.NewEnabled, (int)DtmFunctions.SetSystemGuiLabel] = DtmState.NewEnabled;
+            this.allowedDtmFunctions[(int)DtmState.NewEnabled, (int)DtmFunctions.PrivateDialogEnabled] = DtmState.NewEnabled;
             this.allowedDtmFunctions[(int)DtmState.NewEnabled, (int)DtmFunctions.Config] = DtmState.NewEnabled;
             
             this.allowedDtmFunctions[(int)DtmState.ExistingCreated, (int)DtmFunctions.Environment] = DtmState.Running;
@@ -161,6 +162,7 @@ namespace TechnologicalKernel.DtmCore
             this.allowedDtmFunctions[(int)DtmState.Running, (int)DtmFunctions.GetFunctions] = DtmState.Running;
             this.allowedDtmFunctions[(int)DtmState.Running, (int)DtmFunctions.SetLanguage] = DtmState.Running;
             this.allowedDtmFunctions[(int)DtmState.Running, (int)DtmFunctions.SetSystemGuiLabel] = DtmState.Running;
+            this.allowedDtmFunctions[(int)DtmState.Running, (int)DtmFunctions.PrivateDialogEnabled] = DtmState.Running;
             this.allowedDtmFunctions[(int)DtmState.Running, (int)DtmFunctions.Config] = DtmState.Running;
             this.allowedDtmFunctions[(int)DtmState.Running, (int)DtmFunctions.CancelAction] = DtmState.Running;
 
