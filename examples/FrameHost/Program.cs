@@ -2,7 +2,7 @@
 // Usage: FrameHost [script] [--ak description.xml] [--bag bag.xml]
 //   Each script line is a method name and its arguments; "@path" stands for the text of a file, "quoted words" for one argument,
 //   SetCommunication takes a bus category (ModbusSerial, ModbusTCP, CANopen or its id) for a communication DTM stand-in,
-//   and "Wait ms" lets a window or an asynchronous event show.
+//   Import and Export take a file path for the stream, and "Wait ms" lets a window or an asynchronous event show.
 //   The bag file, when it exists, is loaded (Load) instead of InitNew(); the script's Save writes it.
 using System;
 using System.Collections.Generic;
@@ -95,7 +95,11 @@ namespace FrameHost
             for (int i = 0; i < parameters.Length; i++)
             {
                 Type type = parameters[i].ParameterType;
-                if (type == typeof(IFdtCommunication))
+#pragma warning disable 618
+                if (type == typeof(System.Runtime.InteropServices.UCOMIStream))
+                    values[i] = new FileComStream(arguments[i]);
+#pragma warning restore 618
+                else if (type == typeof(IFdtCommunication))
                     values[i] = new CommunicationDtm((string)typeof(CommunicationDtm).GetField(arguments[i])?.GetValue(null) ?? arguments[i]);
                 else
                     values[i] = type.IsByRef ? null : Convert.ChangeType(arguments[i], type, CultureInfo.InvariantCulture);

@@ -4,11 +4,12 @@
 //     <Service id="GetDeviceInfo"><GetDeviceInfoRet name="Drive" /></Service>
 //     <Service id="GetSupporteddevices" arg="59629a40">...</Service> (only for arguments that hold the arg text;
 //                                                                      the object[] overload matches its first argument)
-//     <Information id="Speed" value="1500" />                        (information list)
+//     <Information id="Speed" value="1500" />                        (information list and values)
 //   </AK>
 // An unknown service gets <Error type="notSupported" />. A Set-style service keeps its argument for the matching Get
 // (when the description gives that Get no reply),
-// and GetDataToSave/SetDataToLoad save and restore what it keeps. Every call is recorded in Calls.
+// and GetDataToSave/SetDataToLoad save and restore what it keeps; that data is also its instance data, which
+// CompareInstanceData compares with the data it is handed. Every call is recorded in Calls.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -89,6 +90,14 @@ namespace AK
         public string ExecuteInternalService(string serviceId, string arguments)
         {
             Record(serviceId, arguments);
+            if (serviceId == "GetInstanceData")
+            {
+                return GetDataToSave();
+            }
+            if (serviceId == "CompareInstanceData")
+            {
+                return (arguments == GetDataToSave()).ToString();
+            }
             if (serviceId.StartsWith("Set"))
             {
                 kept["Get" + serviceId.Substring(3)] = arguments;
@@ -125,7 +134,7 @@ namespace AK
         public string Reply(string serviceId, string argument)
         {
             XElement service = Service(serviceId, argument);
-            return service == null ? NotSupported : string.Concat(service.Nodes().Select(n => n.ToString()));
+            return service == null ? NotSupported : string.Concat(service.Nodes().Select(n => n.ToString(SaveOptions.DisableFormatting)));
         }
 
         private XElement Service(string serviceId, string argument)
@@ -154,7 +163,10 @@ namespace AK
 
         public void NotifyDomainAdded(string domainId) { Record("NotifyDomainAdded", domainId); }
 
-        public string GetInformationList() { return Reply("GetInformationList", null); }
+        public string GetInformationList()
+        {
+            return new XElement("InformationList", description.Elements("Information").Select(i => new XElement("Information", i.Attribute("id")))).ToString();
+        }
 
         public string GetInformation(string infoId)
         {

@@ -1,15 +1,20 @@
-// Stand-in for the FDT frame application that hosts the DTM: the container and the frame interfaces the kernel casts it to.
+// Stand-in for the FDT frame application that hosts the DTM: the container and the frame interfaces the kernel casts it to,
+// and the CET frame with a property store.
 // It prints every call it gets with its arguments, records it in Calls, and answers plainly.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using Jigfdt.Fdt100;
+using ZallanexElectric.Cet.FrameDtm;
 
 namespace Hosts
 {
-    public class Frame : IFdtContainer, IDtmEvents, IDtmEvents2, IFdtActiveX, IFdtActiveX2, IFdtDialog, IFdtTopology, IDtmSingleDeviceDataAccessEvents
+    public class Frame : IFdtContainer, IDtmEvents, IDtmEvents2, IFdtActiveX, IFdtActiveX2, IFdtDialog, IFdtTopology, IDtmSingleDeviceDataAccessEvents, ICetFrame
     {
+        /// <summary>The CET frame's properties, which Event changes.</summary>
+        public readonly Dictionary<string, string> Properties = new Dictionary<string, string>();
+
         public readonly List<string> Calls = new List<string>();
 
         /// <summary>What LockDataSet answers.</summary>
@@ -78,5 +83,29 @@ namespace Hosts
         public bool ReleaseDtmForSystemTag(string systemTag) { return Answer("ReleaseDtmForSystemTag", systemTag); }
 
         public void OnItemListResponse(string invokeId, string response) { Answer("OnItemListResponse", invokeId, response); }
+
+        public int GetProperty(string propID, out string value)
+        {
+            Answer("GetProperty", propID);
+            return Properties.TryGetValue(propID, out value) ? 0 : 4;
+        }
+
+        public int Subscribe(string targetID, string propID, ICetEventable target) { Answer("Subscribe", targetID, propID); return 0; }
+        public int Unsubscribe(string targetID, string propID) { Answer("Unsubscribe", targetID, propID); return 0; }
+
+        public int Event(string sourceID, string eventID, string value)
+        {
+            Answer("Event", sourceID, eventID, value);
+            Properties[eventID] = value;
+            return 0;
+        }
+
+        /// <summary>The frame has no ActiveX presenter.</summary>
+        public int GetActiveXPresenter(string dtmId, string functionId, ICetDtmActiveX activeX, out string uri, out ICetFrameActiveXPresenter presenter)
+        {
+            uri = null;
+            presenter = null;
+            return 4;
+        }
     }
 }

@@ -1939,7 +1939,7 @@ namespace TechnologicalKernel.DtmCore
         public bool CompareData(string dataToCompare)
         {
             bool result = false;
-            string comparionResult = servicesProvider.ExecuteInternalService("CompareInstanceData", "");
+            string comparionResult = servicesProvider.ExecuteInternalService("CompareInstanceData", dataToCompare);
 
             if (comparionResult != null)
             {
