@@ -75,8 +75,7 @@ namespace Hosts
 
         public void Abort(string communicationReference)
         {
-            XElement abort = XElement.Parse(communicationReference);
-            Receive(communicationReference);
+            XElement abort = Receive(communicationReference);
             ThreadPool.QueueUserWorkItem(state => events.OnAbort((string)abort.Attribute("communicationReference")));
         }
 
