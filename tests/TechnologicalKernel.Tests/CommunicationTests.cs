@@ -114,6 +114,17 @@ namespace TechnologicalKernel.Tests
             string canOpen = dtm.GetDeviceIdentificationInformation("", CommunicationDtm.CANopen);
             Assert.Contains("deviceTypeId=\"0x00020192\"", canOpen);
             Assert.Contains("match=\"42\"", canOpen);
+
+            Dtm valued = Kernel.Configured(new Frame(), CommunicationDtm.ModbusSerial, Kernel.Service("GetSupporteddevices", "<GetSupportedDevicesByModbusRet><VendorName><Value>Zallanex Serial Drives</Value></VendorName>"
+                + "<ProductCode><Value>ATV320</Value></ProductCode><MajorMinorRevision><Value>1.2</Value></MajorMinorRevision></GetSupportedDevicesByModbusRet>"));
+            valued.SetParameters("", BusInformation(CommunicationDtm.ModbusSerial, "<mb:ModbusSerial slaveAddress=\"3\" />"));
+            foreach (string protocolId in new[] { CommunicationDtm.ModbusSerial, CommunicationDtm.ModbusTCP })
+            {
+                string identification = valued.GetDeviceIdentificationInformation("", protocolId);
+                Assert.Contains("mbident:vendorName=\"Zallanex Serial Drives\"", identification);
+                Assert.Contains("mbident:productCode=\"ATV320\"", identification);
+                Assert.Contains("mbident:majorMinorRevision=\"1.2\"", identification);
+            }
         }
 
         [Fact]

@@ -104,6 +104,14 @@ namespace TechnologicalKernel.Tests
             Assert.Contains("OnApplicationClosed(app1)", frame.Calls);
             Assert.DoesNotContain(window, Application.OpenForms.Cast<Form>());
 
+            dtm.StartApplication("app10", FunctionCall("5"), "Drive A");
+            WaitForWindow("Drive A");
+            dtm.StartApplication("app11", FunctionCall("6"), "Drive B");
+            WaitForWindow("Drive B");
+            Assert.True(dtm.ExitApplication("app10"));
+            Assert.True(dtm.ExitApplication("app11"));
+            Assert.Contains("OnApplicationClosed(app10)", frame.Calls);
+            Assert.Contains("OnApplicationClosed(app11)", frame.Calls);
 
             // Mono's Windows Forms marshal every window's synchronization context to the first window's thread,
             // so the close box is tried with a window of its own, in an application domain of its own.

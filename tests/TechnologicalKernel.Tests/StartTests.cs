@@ -67,6 +67,9 @@ namespace TechnologicalKernel.Tests
             Dtm saved = Kernel.Configured(frame, CommunicationDtm.ModbusSerial);
             PropertyBag bag = new PropertyBag();
             saved.Save(bag, true, true);
+            Assert.True(saved.SetParameters("", CommunicationTests.BusInformation(CommunicationDtm.ModbusSerial, "<mb:ModbusSerial slaveAddress=\"3\" />")));
+            Assert.True(saved.PrepareToReleaseCommunication());
+            Assert.True(saved.ReleaseCommunication());
             Assert.True(saved.PrepareToRelease());
             Kernel.Only(frame, "OnPreparedToRelease");
 

@@ -8,8 +8,8 @@ namespace TechnologicalKernel.Functions
     public partial class ApplicationForm : System.Windows.Forms.Form
     {
         public String invokeId;
+        public Thread applicationThread;
         private HMIActiveX embeddedHMI;
-        private SynchronizationContext creationContext;
         private bool prepareToReleaseResult;
         public bool closing;
 
@@ -21,7 +21,6 @@ namespace TechnologicalKernel.Functions
             StartPosition = FormStartPosition.CenterScreen;
             AutoSize = false;
             Size = new Size(500, 500);
-            creationContext = SynchronizationContext.Current;
             closing = false;
         }
 
@@ -42,7 +41,7 @@ namespace TechnologicalKernel.Functions
 
 		public bool CanClose()
 		{
-			creationContext.Send(new SendOrPostCallback(PrepareToRelease), null);
+			Invoke(new SendOrPostCallback(PrepareToRelease), (object)null);
 			return prepareToReleaseResult;
 		}
 
@@ -51,7 +50,7 @@ namespace TechnologicalKernel.Functions
 			if (!closing)
 			{
 				closing = true;
-				creationContext.Send(new SendOrPostCallback(Close), null);
+				Invoke(new SendOrPostCallback(Close), (object)null);
 			}
 		}
 

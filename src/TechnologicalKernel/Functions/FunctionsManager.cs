@@ -39,7 +39,6 @@ namespace TechnologicalKernel.Functions
         private readonly Dictionary<string, string> invokeFunctionIds;
         private readonly Dictionary<string, ApplicationForm> windows;
         private TechnologicalKernel.DtmCore.DtmWrapper dtmWrapper;
-        private Thread currentThreadApplication;
 
         private string _lastKnownFunctionList;
         private const string DefaultErrorTypeNotSupported = @"<Error type=""notSupported"" />";
@@ -522,8 +521,7 @@ namespace TechnologicalKernel.Functions
         public bool StartApplication(string invokeId, string functionCall, string windowTitle)
         {
             object[] parameters = { invokeId, functionCall, windowTitle };
-            currentThreadApplication = new Thread(new ParameterizedThreadStart(this.StartApplicationAsync));
-            currentThreadApplication.Start(parameters);
+            new Thread(new ParameterizedThreadStart(this.StartApplicationAsync)).Start(parameters);
 
             return true;
         }
@@ -554,6 +552,7 @@ namespace TechnologicalKernel.Functions
                 HMIActiveX hmiActiveX = new HMIActiveX();
                 hmiActiveX.Init(invokeId, functionCall, (IDtm)dtmWrapper);
                 newWindow.invokeId = invokeId;
+                newWindow.applicationThread = Thread.CurrentThread;
                 newWindow.SetEmbeddedHMI(hmiActiveX);
 
                 newWindow.Show();
@@ -575,9 +574,8 @@ namespace TechnologicalKernel.Functions
                     OnWindowclosed(windows[invokeId], null);
                     windows.Remove(invokeId);
                     exited = true;
-                    if (currentThreadApplication != Thread.CurrentThread)
-                        currentThreadApplication.Join();
-                    currentThreadApplication = null;
+                    if (windowToColse.applicationThread != Thread.CurrentThread)
+                        windowToColse.applicationThread.Join();
                 }
             }
             return exited;

@@ -155,7 +155,7 @@ internal class ModbusTCPConvertor : IProtocolConvertor
     inputReader.Read();
     if (inputReader.Name == "Value")
     {
-      string vendorName = inputReader.Value;
+      string vendorName = inputReader.ReadElementContentAsString();
       WriteOneElementWithOneAttribute(outputWriter, "IdManufacturer", O_MBDEVICE_SCHEMA, "vendorName", O_MBIDENT_SCHEMA, vendorName);
     }
     else if (inputReader.Name == "RegExpr")
@@ -179,7 +179,7 @@ internal class ModbusTCPConvertor : IProtocolConvertor
     inputReader.Read();
     if (inputReader.LocalName == "Value")
     {
-      string productCode = inputReader.Value;
+      string productCode = inputReader.ReadElementContentAsString();
       WriteOneElementWithOneAttribute(outputWriter, "IdTypeID", O_MBDEVICE_SCHEMA, "productCode", O_MBIDENT_SCHEMA, productCode);
     }
     else if (inputReader.LocalName == "RegExpr")
@@ -202,7 +202,7 @@ internal class ModbusTCPConvertor : IProtocolConvertor
     inputReader.Read();
     if (inputReader.LocalName == "Value")
     {
-      string majorMinorRevision = inputReader.Value;
+      string majorMinorRevision = inputReader.ReadElementContentAsString();
       WriteOneElementWithOneAttribute(outputWriter, "IdSoftwareRevision", O_MBDEVICE_SCHEMA, "majorMinorRevision", O_MBIDENT_SCHEMA, majorMinorRevision);
     }
     else if (inputReader.LocalName == "RegExpr")

@@ -1088,6 +1088,7 @@ namespace TechnologicalKernel.DtmCore
             if (communicationReleased)
             {
                 ApplyNewStateFromDtmFunction(DtmFunctions.ReleaseCommunication);
+                ApplyNewStateFromDtmFunction(DtmFunctions.DisconnectRequest);
             }
 
             return communicationReleased;

@@ -124,7 +124,7 @@ namespace TechnologicalKernel.Communication.Protocols
             inputReader.Read();
             if (inputReader.Name == "Value")
             {
-                string vendorName = inputReader.Value;
+                string vendorName = inputReader.ReadElementContentAsString();
                 WriteOneElementWithOneAttribute(outputWriter, "IdManufacturer", O_MBDEVICE_SCHEMA, "vendorName", O_MBIDENT_SCHEMA, vendorName);
             }
             else if (inputReader.Name == "RegExpr")
@@ -144,7 +144,7 @@ namespace TechnologicalKernel.Communication.Protocols
             inputReader.Read();
             if (inputReader.LocalName == "Value")
             {
-                string productCode = inputReader.Value;
+                string productCode = inputReader.ReadElementContentAsString();
                 WriteOneElementWithOneAttribute(outputWriter, "IdTypeID", O_MBDEVICE_SCHEMA, "productCode", O_MBIDENT_SCHEMA, productCode);
             }
             else if (inputReader.LocalName == "RegExpr")
@@ -164,7 +164,7 @@ namespace TechnologicalKernel.Communication.Protocols
             inputReader.Read();
             if (inputReader.LocalName == "Value")
             {
-                string softwareRevision = inputReader.Value;
+                string softwareRevision = inputReader.ReadElementContentAsString();
                 WriteOneElementWithOneAttribute(outputWriter, "IdSoftwareRevision", O_MBDEVICE_SCHEMA, "majorMinorRevision", O_MBIDENT_SCHEMA, softwareRevision);
             }
             else if (inputReader.LocalName == "RegExpr")
