@@ -3,6 +3,9 @@
 //   Each script line is a method name and its arguments; "@path" stands for the text of a file, "quoted words" for one argument,
 //   SetCommunication takes a bus category (ModbusSerial, ModbusTCP, CANopen or its id) for a communication DTM stand-in,
 //   Import and Export take a file path for the stream, and "Wait ms" lets a window or an asynchronous event show.
+//   The word "frame" hands an interface parameter the frame stand-in, a UiEventMessage[] parameter takes one message
+//   whose Content is the word, and "Interface.Method" names a method the DTM implements explicitly.
+//   "Peer TAG BAGFILE" puts a second DTM in the frame's topology under TAG, created as the first one is.
 //   The bag file, when it exists, is loaded (Load) instead of InitNew(); the script's Save writes it.
 using System;
 using System.Collections.Generic;
@@ -14,12 +17,16 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Hosts;
 using Jigfdt.Fdt100;
+using KernelInterfaces.Techno;
 using TechnologicalKernel.DtmCore;
 
 namespace FrameHost
 {
     public static class Program
     {
+        /// <summary>The bus category of the script's last SetCommunication, for the channels' parameters.</summary>
+        private static string busCategory = "";
+
         public static int Main(string[] args)
         {
             string script = null, bagPath = null;
@@ -31,8 +38,30 @@ namespace FrameHost
             }
 
             Frame frame = new Frame();
-            Dtm dtm = new Dtm();
             PropertyBag bag = new PropertyBag();
+            Dtm dtm = Create("FrameHost", frame, bag, bagPath);
+
+            TextReader lines = script == null ? Console.In : new StreamReader(script);
+            string line;
+            while ((line = lines.ReadLine()) != null)
+            {
+                if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) continue;
+                try
+                {
+                    Run(dtm, frame, bag, bagPath, line);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(line.Split(' ')[0] + " failed: " + (e.InnerException ?? e).Message);
+                }
+            }
+            return 0;
+        }
+
+        /// <summary>Creates a DTM as a frame does: Load from the bag file when it exists, else InitNew(), then Environment.</summary>
+        private static Dtm Create(string systemTag, Frame frame, PropertyBag bag, string bagPath)
+        {
+            Dtm dtm = new Dtm();
             if (bagPath != null && File.Exists(bagPath))
             {
                 foreach (XElement property in XElement.Load(bagPath).Elements("Property"))
@@ -43,26 +72,11 @@ namespace FrameHost
             {
                 dtm.InitNew();
             }
-            Console.WriteLine("Environment -> " + dtm.Environment("FrameHost", frame));
-
-            TextReader lines = script == null ? Console.In : new StreamReader(script);
-            string line;
-            while ((line = lines.ReadLine()) != null)
-            {
-                if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) continue;
-                try
-                {
-                    Run(dtm, bag, bagPath, line);
-                }
-                catch (Exception e)
-                {
-                    Console.WriteLine(line.Split(' ')[0] + " failed: " + (e.InnerException ?? e).Message);
-                }
-            }
-            return 0;
+            Console.WriteLine("Environment -> " + dtm.Environment(systemTag, frame));
+            return dtm;
         }
 
-        private static void Run(Dtm dtm, PropertyBag bag, string bagPath, string line)
+        private static void Run(Dtm dtm, Frame frame, PropertyBag bag, string bagPath, string line)
         {
             List<string> words = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>()
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
@@ -83,8 +97,16 @@ namespace FrameHost
                 return;
             }
 
-            MethodInfo method = dtm.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
-                .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == arguments.Count);
+            if (name == "Peer")
+            {
+                frame.Dtms[arguments[0]] = Create(arguments[0], frame, new PropertyBag(), arguments.ElementAtOrDefault(1));
+                return;
+            }
+
+            string[] parts = name.Split('.');
+            Type owner = parts.Length == 1 ? dtm.GetType() : dtm.GetType().GetInterface(parts[0]);
+            MethodInfo method = owner?.GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                .FirstOrDefault(m => m.Name == parts.Last() && m.GetParameters().Length == arguments.Count);
             if (method == null)
             {
                 Console.WriteLine(name + ": no such method with " + arguments.Count + " argument(s)");
@@ -100,13 +122,22 @@ namespace FrameHost
                     values[i] = new FileComStream(arguments[i]);
 #pragma warning restore 618
                 else if (type == typeof(IFdtCommunication))
-                    values[i] = new CommunicationDtm((string)typeof(CommunicationDtm).GetField(arguments[i])?.GetValue(null) ?? arguments[i]);
+                    values[i] = new CommunicationDtm(busCategory = (string)typeof(CommunicationDtm).GetField(arguments[i])?.GetValue(null) ?? arguments[i]);
+                else if (type.IsInstanceOfType(frame) && arguments[i] == "frame")
+                    values[i] = frame;
+                else if (type == typeof(UiEventMessage[]))
+                    values[i] = new[] { new UiEventMessage { Content = arguments[i] } };
                 else
                     values[i] = type.IsByRef ? null : Convert.ChangeType(arguments[i], type, CultureInfo.InvariantCulture);
             }
             object result = method.Invoke(dtm, values);
             string outs = string.Concat(parameters.Where(p => p.IsOut).Select(p => ", " + p.Name + " = " + values[p.Position]));
             Console.WriteLine(name + " -> " + (method.ReturnType == typeof(void) ? "done" : Convert.ToString(result, CultureInfo.InvariantCulture)) + outs);
+            if (result is IFdtChannelCollection channels)
+            {
+                foreach (IFdtChannel channel in channels)
+                    Console.WriteLine("  " + channel.GetChannelPath() + ": " + channel.GetChannelParameters("", busCategory));
+            }
         }
     }
 }

@@ -7,9 +7,10 @@
 //     <Information id="Speed" value="1500" />                        (information list and values)
 //   </AK>
 // An unknown service gets <Error type="notSupported" />. A Set-style service keeps its argument for the matching Get
-// (when the description gives that Get no reply),
+// (when the description gives that Get no reply); SetUserConnectionInfo is kept by its protocolId and GetUserConnectionInfo
+// answers <GetUserConnectionInfoRet><Protocol id="...">the information</Protocol>...</GetUserConnectionInfoRet>,
 // and GetDataToSave/SetDataToLoad save and restore what it keeps; that data is also its instance data, which
-// CompareInstanceData compares with the data it is handed. Every call is recorded in Calls.
+// CompareInstanceData compares with the data it is handed. Every call is recorded in Calls and printed ("ak: SERVICE <- ARGUMENTS").
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -100,7 +101,7 @@ namespace AK
             }
             if (serviceId.StartsWith("Set"))
             {
-                kept["Get" + serviceId.Substring(3)] = arguments;
+                kept["Get" + serviceId.Substring(3)] = serviceId == "SetUserConnectionInfo" ? ConnectionInfo(arguments) : arguments;
             }
             string keptValue;
             if (Service(serviceId, arguments) == null && kept.TryGetValue(serviceId, out keptValue))
@@ -137,6 +138,18 @@ namespace AK
             return service == null ? NotSupported : string.Concat(service.Nodes().Select(n => n.ToString(SaveOptions.DisableFormatting)));
         }
 
+        /// <summary>The kept connection information of each protocol, with this protocol's replaced by the given one.</summary>
+        private string ConnectionInfo(string information)
+        {
+            string keptValue;
+            XElement infos = kept.TryGetValue("GetUserConnectionInfo", out keptValue) ? XElement.Parse(keptValue) : new XElement("GetUserConnectionInfoRet");
+            XElement info = XElement.Parse(information);
+            string protocolId = (string)info.Attribute("protocolId");
+            infos.Elements("Protocol").Where(p => (string)p.Attribute("id") == protocolId).Remove();
+            infos.Add(new XElement("Protocol", new XAttribute("id", protocolId), info));
+            return infos.ToString(SaveOptions.DisableFormatting);
+        }
+
         private XElement Service(string serviceId, string argument)
         {
             return description.Elements("Service").FirstOrDefault(s => (string)s.Attribute("id") == serviceId
@@ -145,6 +158,7 @@ namespace AK
 
         private void Record(string call, string arguments)
         {
+            Console.WriteLine("ak: " + call + " <- " + arguments);
             lock (Calls)
             {
                 Calls.Add(new KeyValuePair<string, string>(call, arguments));

@@ -1,5 +1,6 @@
 // Stand-in for the architecture layer's UI messenger: it answers each request message of a screen with the description's
 // reply to the service "UiRequest" whose arg the request content holds, and completes at once.
+// The AK's UI events reach the screens through the kernel (ITechnoLayer.OnEventMessagesOccured), not through this messenger.
 using System;
 using System.Linq;
 using ArchitectureLayer.Messages;
@@ -29,6 +30,8 @@ namespace AK
         }
 
         public void CancelSendMessages(IAsyncResult asyncResult) { }
+
+        public event DtmEventOccuredEventHandler DtmSpecificEventOccured { add { } remove { } }
 
         public UiResponseMessage[] EndSendMessages(IAsyncResult asyncResult)
         {

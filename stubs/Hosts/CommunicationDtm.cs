@@ -1,7 +1,8 @@
 // Stand-in for the FDT communication DTM of one bus category and the device behind it.
 // The device keeps Modbus holding registers and CANopen objects; write requests change them, read and upload requests
 // return them, and an address it does not hold gets an FDT CommunicationError. Every request is answered later,
-// on another thread, through the IFdtCommunicationEvents handed to ConnectRequest.
+// on another thread, through the IFdtCommunicationEvents handed to ConnectRequest; a request before it is refused,
+// and one that lacks what the device reads gets a CommunicationError.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -61,6 +62,7 @@ namespace Hosts
 
         public bool DisconnectRequest(string invokeId, string request)
         {
+            if (events == null) return false;
             XElement disconnect = Receive(request);
             Answer(() => events.OnDisconnectResponse(invokeId, Response(new XElement("DisconnectResponse", disconnect.Attribute("communicationReference")))));
             return true;
@@ -68,6 +70,7 @@ namespace Hosts
 
         public bool TransactionRequest(string invokeId, string request)
         {
+            if (events == null) return false;
             XElement transaction = Receive(request);
             Answer(() => events.OnTransactionResponse(invokeId, Response(Transaction(transaction))));
             return true;
@@ -75,6 +78,7 @@ namespace Hosts
 
         public void Abort(string communicationReference)
         {
+            if (events == null) return;
             XElement abort = Receive(communicationReference);
             ThreadPool.QueueUserWorkItem(state => events.OnAbort((string)abort.Attribute("communicationReference")));
         }
@@ -116,6 +120,10 @@ namespace Hosts
             catch (KeyNotFoundException)
             {
                 return Error("The device does not hold the address");
+            }
+            catch (SystemException)
+            {
+                return Error("The request lacks what the device reads");
             }
             return Error("The device does not serve " + request.Name.LocalName);
         }

@@ -83,6 +83,7 @@ namespace KernelInterfaces.Techno
         IAsyncResult BeginSendMessages(UiRequestMessage[] requests, Delegate callbackSendComplete, object asyncState);
         void CancelSendMessages(IAsyncResult asyncResult);
         UiResponseMessage[] EndSendMessages(IAsyncResult asyncResult);
+        event DtmEventOccuredEventHandler DtmSpecificEventOccured;
     }
 
     public interface INoComUICallBackMessaging
