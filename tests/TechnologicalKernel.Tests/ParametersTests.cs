@@ -88,15 +88,21 @@ namespace TechnologicalKernel.Tests
             string parameters = dtm.GetParameters("");
             Assert.Contains("<fdt:ChannelReference idref=\"Speed\">", parameters);
             Assert.Contains("<fdt:ChannelReference idref=\"Statusword_ID_1\">", parameters);
+            Assert.Contains("<fdt:ChannelReference idref=\"Energy counter_ID_1\">", parameters);
 
             IFdtChannelCollection channels = dtm.GetChannels();
-            Assert.Equal(2, channels.Count);
+            Assert.Equal(3, channels.Count);
             object name = "Statusword_ID_1";
             IFdtChannel statusword = channels.get_Item(ref name);
             Assert.Equal("Drive1/Statusword_ID_1", statusword.GetChannelPath());
             string channel = statusword.GetChannelParameters("", CommunicationDtm.CANopen);
             Assert.Contains("fdt:signalType=\"input\" bitLength=\"16\" iecDataType=\"UINT\"", channel);
             Assert.Contains("<SDOAddress index=\"24641\" subIndex=\"0\"", channel);
+            Assert.Matches("<PDOAddress cobId=\"\\d+\" bitOffset=\"0\" />", channel);
+            object counter = "Energy counter_ID_1";
+            string energy = channels.get_Item(ref counter).GetChannelParameters("", CommunicationDtm.CANopen);
+            Assert.Contains("fdt:dataType=\"\" fdt:signalType=\"input\" bitLength=\"64\" iecDataType=\"\"", energy);
+            Assert.Matches("<PDOAddress cobId=\"\\d+\" bitOffset=\"16\" />", energy);
             object speed = "Speed";
             Assert.Contains("Speed", channels.get_Item(ref speed).GetChannelParameters("", CommunicationDtm.ModbusTCP));
         }

@@ -752,7 +752,7 @@ namespace TechnologicalKernel.Communication.Protocols
 
         private void WriteDeviceParamList(XmlWriter outputWriter, EDSFile edsFile)
         {
-            Dictionary<CANobject, int> parameters = new Dictionary<CANobject, int>();
+            Dictionary<CANobject, string> parameters = new Dictionary<CANobject, string>();
 
             foreach (KeyValuePair<uint, CANIndex> paramPair in edsFile.ObjectsDictionary)
             {
@@ -766,7 +766,7 @@ namespace TechnologicalKernel.Communication.Protocols
 
                     if (defaultValue != null)
                     {
-                        parameters.Add(leaf, int.Parse(defaultValue));
+                        parameters.Add(leaf, defaultValue);
                     }
                 }
             }

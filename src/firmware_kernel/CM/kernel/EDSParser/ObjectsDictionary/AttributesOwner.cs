@@ -82,7 +82,7 @@ namespace EDSParser.EDS
         /// <returns></returns>
         private string ParseValue(string value, uint nodeId, out bool dependsOnNodeId)
         {
-            uint result;
+            ulong result;
             string sResult;
 
             if (value.StartsWith("$NodeID", true, null))
@@ -105,9 +105,9 @@ namespace EDSParser.EDS
             else
             {
                 dependsOnNodeId = false;
-                if (value.StartsWith("0"))
+                if (value.StartsWith("0") && value.IndexOf('.') < 0)
                 {
-                    result = Convert.ToUInt32(value, EDSParser.GetNumberBase(value));
+                    result = Convert.ToUInt64(value, EDSParser.GetNumberBase(value));
                     sResult = result.ToString();
                 }
                 else

@@ -131,6 +131,7 @@ namespace EDSParser.Output
              * Loop on pdo objects
              */
             bool hasNext = subEnumerator.MoveNext();
+            uint bitOffset = 0;
             while (hasNext)
             {
                 CANobject pdoObject = subEnumerator.Current.Value;
@@ -150,7 +151,8 @@ namespace EDSParser.Output
 
                         CANobject mappedObject = edsFile.GetCANobject(mappedObjectIndex, mappedObjectSubIndex);
 
-                        GenerateXMLBuffer(edsFile, pdoObject, mappedObject, signalType, mappedObjectSize, processChannelDictionnary, nodeId);
+                        GenerateXMLBuffer(edsFile, pdoObject, mappedObject, signalType, mappedObjectSize, bitOffset, processChannelDictionnary, nodeId);
+                        bitOffset += mappedObjectSize;
                     }
                 }
 
@@ -182,12 +184,14 @@ namespace EDSParser.Output
         /// <param name="mappedObject">The mapped object.</param>
         /// <param name="signalType">Type of the signal: input for TPDO, output for RPDO.</param>
         /// <param name="objectSize">The object size.</param>
+        /// <param name="bitOffset">The object position in the PDO.</param>
         /// <param name="processChannelsBuffers">The process channels buffers.</param>
         private void GenerateXMLBuffer(EDSFile edsFile, CANobject pdoObject, CANobject mappedObject, SignalType signalType,
-            uint objectSize, Dictionary<String, String> processChannelsBuffers, uint nodeId)
+            uint objectSize, uint bitOffset, Dictionary<String, String> processChannelsBuffers, uint nodeId)
         {
             string parameterName = mappedObject.GetAttribute("ParameterName", nodeId);
             int canOpenDataType = Convert.ToInt32(mappedObject.GetAttribute("DataType", nodeId));
+            if (canOpenDataType >= fdtDataType.Length) canOpenDataType = 0;
 
             if (mappedParameters.ContainsKey(parameterName))
             {
@@ -233,7 +237,7 @@ namespace EDSParser.Output
             outputWriter.WriteStartElement("PDOAddress");
 
             WriteAssociatedCOBId(pdoObject, edsFile, outputWriter, nodeId);
-            outputWriter.WriteAttributeString("bitOffset", objectSize.ToString());
+            outputWriter.WriteAttributeString("bitOffset", bitOffset.ToString());
             outputWriter.WriteEndElement();
 
             //Create and fill attributes of <SDOAddress>
