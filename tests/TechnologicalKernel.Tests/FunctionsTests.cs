@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Hosts;
@@ -104,6 +105,8 @@ namespace TechnologicalKernel.Tests
             Assert.Contains("OnApplicationClosed(app1)", frame.Calls);
             Assert.DoesNotContain(window, Application.OpenForms.Cast<Form>());
 
+            // Xvfb's pointer rests where the windows open; Mono's hover timer, shared by the windows' threads, then races.
+            Cursor.Position = Point.Empty;
             dtm.StartApplication("app10", FunctionCall("5"), "Drive A");
             WaitForWindow("Drive A");
             dtm.StartApplication("app11", FunctionCall("6"), "Drive B");

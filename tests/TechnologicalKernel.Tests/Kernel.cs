@@ -18,6 +18,12 @@ namespace TechnologicalKernel.Tests
             return "<FDT xmlns=\"x-schema:FDTUserInformationSchema.xml\"><FDTUserInformation projectName=\"Line 1\" userName=\"Anna\" userLevel=\"" + userLevel + "\" /></FDT>";
         }
 
+        // Mono's Windows Forms filter every window thread's X events through one input method, which is not thread-safe.
+        static Kernel()
+        {
+            Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled");
+        }
+
         public static AK.ArchiLayer AK { get { return global::AK.ArchiLayer.Current; } }
 
         /// <summary>Writes the description: data/ak.xml with the given services before its own.</summary>
