@@ -538,6 +538,7 @@ namespace TechnologicalKernel
           stream.Write(dataToExportByte, dataToExportByte.Length, IntPtr.Zero);
         }
         catch (Exception) {
+          success = false;
         }
       }
       return success;

@@ -149,6 +149,15 @@ namespace TechnologicalKernel.Tests
             Assert.False(observed.Export(new FileComStream(file)));
             Assert.Equal("", File.ReadAllText(file));
 
+            Frame csvFrame = new Frame();
+            csvFrame.Properties["fdtDomainId"] = "SoMachine";
+            csvFrame.Properties["SoMachine::ImportExportFormat"] = "Csv";
+            Dtm csv = Kernel.Configured(csvFrame, CommunicationDtm.ModbusSerial, Kernel.Service("Export", "<ExportRet success=\"true\"><Rows>1;2</Rows></ExportRet>"));
+            csv.SetFrameCallback("Drive1", csvFrame);
+            Assert.True(csv.Export(new FileComStream(file)));
+            Assert.Equal("<Rows>1;2</Rows>", File.ReadAllText(file));
+            Assert.False(csv.Export(new FileComStream(Path.GetFullPath(Path.Combine("missing", "export.csv")))));
+
             Frame frame = new Frame();
             Dtm dtm = Kernel.Start(frame, "<Information id=\"Speed\" value=\"1500\" />");
             dtm.SetFrameCallback("Drive1", frame);

@@ -120,19 +120,23 @@ namespace TechnologicalKernel.Tests
             // so the close box is tried with a window of its own, in an application domain of its own.
             AppDomain domain = AppDomain.CreateDomain("CloseBox", null, AppDomain.CurrentDomain.SetupInformation);
             domain.DoCallBack(CloseWithTheCloseBox);
-            Assert.Equal("OnApplicationClosed(app2) False", domain.GetData("closed"));
+            Assert.Equal("open True, OnApplicationClosed(app2) False", domain.GetData("closed"));
         }
 
         private static void CloseWithTheCloseBox()
         {
             Frame frame = new Frame();
-            Dtm dtm = Kernel.Start(frame);
+            Dtm dtm = Kernel.Start(frame, Kernel.Service("CloseDTMWindowService", "false"));
             dtm.InitNew(Kernel.DeviceType);
-            dtm.StartApplication("app2", FunctionCall("5"), "Drive tuning");
+            dtm.StartApplication("app2", FunctionCall("0"), "Drive tuning");
             Form window = WaitForWindow("Drive tuning");
             window.Invoke(new Action(window.Close));
+            bool open = !window.IsDisposed && !frame.Calls.Contains("OnApplicationClosed(app2)");
+            Kernel.Describe();
+            Kernel.AK.Initialize(Kernel.AK.TechnoLayer, Kernel.AK.RemoteInformation, null);
+            window.Invoke(new Action(window.Close));
             Kernel.WaitFor(() => frame.Calls.Contains("OnApplicationClosed(app2)"));
-            AppDomain.CurrentDomain.SetData("closed", "OnApplicationClosed(app2) " + dtm.ExitApplication("app2"));
+            AppDomain.CurrentDomain.SetData("closed", "open " + open + ", OnApplicationClosed(app2) " + dtm.ExitApplication("app2"));
         }
 
         [Fact]

@@ -590,7 +590,7 @@ namespace TechnologicalKernel.Functions
             ApplicationForm wnd = (ApplicationForm)sender;
             if (!wnd.closing)
             {
-                ExitApplication(wnd.invokeId);
+                e.Cancel = !ExitApplication(wnd.invokeId);
             }
         }
 

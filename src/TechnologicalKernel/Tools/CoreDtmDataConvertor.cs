@@ -136,7 +136,7 @@ namespace TechnologicalKernel
 				writer.WriteAttributeString("title", "Error");
 
 				writer.WriteStartElement("TextLine");
-				writer.WriteAttributeString(_NS_FDT_PREFIX, "string", strErrorMessage);
+				writer.WriteAttributeString(_NS_FDT_PREFIX, "string", null, strErrorMessage);
 				writer.WriteEndElement();
 
 				Shared.CommonTools.CloseBuffer(writer);
