@@ -6,8 +6,6 @@ using System.IO;
 using System.Xml;
 
 using KernelInterfaces;
-
-using Reading = TechnologicalKernel.Shared.CommonTools;
 using CommonTools.IO;
 
 
@@ -226,7 +224,7 @@ namespace TechnologicalKernel
 			if (!string.IsNullOrEmpty(dtmDataToPrint))
 			{
 				using (XmlReader inputBufferReader =
-					Reading.CreateXmlReader(filesManager, dtmDataToPrint,
+					Shared.CommonTools.CreateXmlReader(filesManager, dtmDataToPrint,
 					                               false, false, true,
                                                    Path.Combine(filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/Internal/App/GetDataToPrintRet.xsd")))
 				{
@@ -441,7 +439,7 @@ namespace TechnologicalKernel
                 string strDriveBitmapPath = null;
 
 				using (XmlReader inputBufferReader =
-					Reading.CreateXmlReader(filesManager, dtmDataToPrint, false, false, true,
+					Shared.CommonTools.CreateXmlReader(filesManager, dtmDataToPrint, false, false, true,
                                                 Path.Combine(filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/Internal/App/GetDataToPrintRet.xsd")))
 				{
 					while (inputBufferReader.ReadToFollowing("DataToPrint"))
@@ -555,7 +553,7 @@ namespace TechnologicalKernel
 			if (!string.IsNullOrEmpty(dtmDataToPrint))
 			{
 				XmlReader inputBufferReader =
-					Reading.CreateXmlReader(filesManager, dtmDataToPrint,
+					Shared.CommonTools.CreateXmlReader(filesManager, dtmDataToPrint,
 					                               false, false, true,
                                                    Path.Combine(filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/Internal/App/GetDataToPrintRet.xsd"));
 

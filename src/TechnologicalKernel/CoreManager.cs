@@ -5,8 +5,6 @@ using Jigfdt.Fdt100;
 using System.Text;
 using KernelInterfaces.Architecture;
 using System.Runtime.InteropServices;
-using Reading = TechnologicalKernel.Shared.CommonTools;
-using Writing = TechnologicalKernel.Shared.CommonTools;
 using System.Collections.Generic;
 using CommonTools.IO;
 using TechnologicalKernel.DtmCore;
@@ -323,7 +321,7 @@ namespace TechnologicalKernel
 
       switch (eventId) {
         case "OnProgress":
-          XmlReader reader = Reading.CreateXmlReader(
+          XmlReader reader = Shared.CommonTools.CreateXmlReader(
                                 eventArgs, true, true, true);
           reader.ReadToFollowing("OnProgress");
           string percentStr = reader.GetAttribute("percent");
@@ -347,7 +345,7 @@ namespace TechnologicalKernel
           break;
 
         case "SaveRequest":
-          XmlReader reader1 = Reading.CreateXmlReader(eventArgs, true, true, true);
+          XmlReader reader1 = Shared.CommonTools.CreateXmlReader(eventArgs, true, true, true);
           reader1.ReadToFollowing("SaveRequest");
           bool saveInstant = bool.Parse(reader1.GetAttribute("saveNow"));
           if (saveInstant) {
@@ -393,7 +391,7 @@ namespace TechnologicalKernel
       string errorMessage = null;
 
       XmlReader reader = 
-        Reading.CreateXmlReader(xmlError, true, true, true);
+        Shared.CommonTools.CreateXmlReader(xmlError, true, true, true);
 
       if (reader.ReadToFollowing("ErrorOccuredArgs")) {    
         errorMessage = reader.GetAttribute("message");
@@ -441,17 +439,17 @@ namespace TechnologicalKernel
       x.LoadXml(importArgs);
       if (x.DocumentElement != null) {
         if (x.DocumentElement.Name != "ImportArg") {
-          XmlWriter writer1 = Writing.CreateXmlWriter(true, sb);
-          Writing.StartBuffer(writer1, "ImportArg", null);
+          XmlWriter writer1 = Shared.CommonTools.CreateXmlWriter(true, sb);
+          Shared.CommonTools.StartBuffer(writer1, "ImportArg", null);
           writer1.WriteAttributeString(IMPORT_EXPORT_FORMATID_ARGS, importFormat);
           writer1.WriteRaw(x.DocumentElement.OuterXml);
-          Writing.CloseBuffer(writer1);
+          Shared.CommonTools.CloseBuffer(writer1);
         }
         else {
           sb = new StringBuilder(importArgs);
         }
       }
-      XmlReader reader = Reading.CreateXmlReader(
+      XmlReader reader = Shared.CommonTools.CreateXmlReader(
         ExecuteInternalServiceInThreadOfFDT(
         "Import", sb.ToString(), false), true, true, true);
 
@@ -472,11 +470,11 @@ namespace TechnologicalKernel
       x.LoadXml(importArgs);
       if (x.DocumentElement != null) {
         if (x.DocumentElement.Name != "ImportArg") {
-          XmlWriter writer1 = Writing.CreateXmlWriter(true, sb);
-          Writing.StartBuffer(writer1, "ImportArg", null);
+          XmlWriter writer1 = Shared.CommonTools.CreateXmlWriter(true, sb);
+          Shared.CommonTools.StartBuffer(writer1, "ImportArg", null);
           writer1.WriteAttributeString(IMPORT_EXPORT_FORMATID_ARGS, importFormat);
           writer1.WriteRaw(x.DocumentElement.OuterXml);
-          Writing.CloseBuffer(writer1);
+          Shared.CommonTools.CloseBuffer(writer1);
         }
         else {
           sb = new StringBuilder(importArgs);
@@ -486,7 +484,7 @@ namespace TechnologicalKernel
           sb = new StringBuilder(CommonTools.IO.FilesManager.Decompress(sb.ToString()));
         }
       }
-      XmlReader reader = Reading.CreateXmlReader(ExecuteInternalServiceInThreadOfFDT("GetImportExportFormat",
+      XmlReader reader = Shared.CommonTools.CreateXmlReader(ExecuteInternalServiceInThreadOfFDT("GetImportExportFormat",
                                   sb.ToString(), false), true, true, true);
       
       reader.ReadToFollowing("ImportFormat");
@@ -520,13 +518,13 @@ namespace TechnologicalKernel
 
       StringBuilder exportArgsSb = new StringBuilder();
       XmlWriter exportArgsWriter =
-        Writing.CreateXmlWriter(true, exportArgsSb);
-      Writing.StartBuffer(exportArgsWriter, "ExportArg", null);
+        Shared.CommonTools.CreateXmlWriter(true, exportArgsSb);
+      Shared.CommonTools.StartBuffer(exportArgsWriter, "ExportArg", null);
       exportArgsWriter.WriteAttributeString(
         IMPORT_EXPORT_FORMATID_ARGS, fileFormat);
-      Writing.CloseBuffer(exportArgsWriter);
+      Shared.CommonTools.CloseBuffer(exportArgsWriter);
 
-      XmlReader retReader = Reading.CreateXmlReader(
+      XmlReader retReader = Shared.CommonTools.CreateXmlReader(
         ExecuteInternalService(
         "Export", exportArgsSb.ToString(), false), true, true, true);
       retReader.ReadToFollowing("ExportRet");
@@ -548,19 +546,19 @@ namespace TechnologicalKernel
       bool ret = false;
       StringBuilder setLanguageArgsSb = new StringBuilder();
       XmlWriter setLanguageArgsWriter =
-        Writing.CreateXmlWriter(true, setLanguageArgsSb);
-      Writing.StartBuffer(setLanguageArgsWriter,
+        Shared.CommonTools.CreateXmlWriter(true, setLanguageArgsSb);
+      Shared.CommonTools.StartBuffer(setLanguageArgsWriter,
         "SetCurrentLanguageArgs", null);
       setLanguageArgsWriter.WriteAttributeString("languageId",
         languageId.ToString());
-      Writing.CloseBuffer(setLanguageArgsWriter);
+      Shared.CommonTools.CloseBuffer(setLanguageArgsWriter);
       
       string result = ExecuteInternalService(
         "SetCurrentLanguage", setLanguageArgsSb.ToString(), false);
       if (!string.IsNullOrEmpty(result)) {
         XmlReader retReader =
-          Reading.CreateXmlReader(result, true, true, true);
-        Reading.ReadToMandatoryElement(retReader,
+          Shared.CommonTools.CreateXmlReader(result, true, true, true);
+        Shared.CommonTools.ReadToMandatoryElement(retReader,
           "SetCurrentLanguageRet");
         ret = bool.Parse(retReader.GetAttribute("accepted"));
       }
@@ -619,8 +617,8 @@ namespace TechnologicalKernel
       }
 
       StringBuilder resultSb = new StringBuilder();
-      XmlWriter resultWriter = Writing.CreateXmlWriter(true, resultSb);
-      Writing.StartBuffer(resultWriter, "CetControlModificationNotification", null);
+      XmlWriter resultWriter = Shared.CommonTools.CreateXmlWriter(true, resultSb);
+      Shared.CommonTools.StartBuffer(resultWriter, "CetControlModificationNotification", null);
       resultWriter.WriteStartElement("Modificationtype");
       resultWriter.WriteAttributeString("dtmId", systemTag);
       resultWriter.WriteStartElement("IoVariableTagRename");
@@ -642,7 +640,7 @@ namespace TechnologicalKernel
       resultWriter.WriteAttributeString("value", "true");
       resultWriter.WriteEndElement();
       resultWriter.WriteEndElement();
-      Writing.CloseBuffer(resultWriter);
+      Shared.CommonTools.CloseBuffer(resultWriter);
       return resultSb.ToString();
     }
 

@@ -1,4 +1,3 @@
-using Writing = TechnologicalKernel.Shared.CommonTools;
 using EDSParser.EDS;
 using System;
 using System.Collections.Generic;
@@ -8,6 +7,8 @@ using System.Xml;
 
 namespace EDSParser.Output
 {
+    using CommonTools = TechnologicalKernel.Shared.CommonTools;
+
     /// <summary>
     /// Contains methods used to create xml buffers of CANopenChannelParameter.
     /// </summary>
@@ -207,9 +208,9 @@ namespace EDSParser.Output
             mappedObject.AddLinkedProcessChannel(fdtId);
 
             StringBuilder outputBuffer = new StringBuilder();
-            XmlWriter outputWriter = Writing.CreateXmlWriter(true, outputBuffer);
+            XmlWriter outputWriter = CommonTools.CreateXmlWriter(true, outputBuffer);
 
-            Writing.StartBuffer(outputWriter, "FDT", "FDTCANopenChannelParameterSchema",
+            CommonTools.StartBuffer(outputWriter, "FDT", "FDTCANopenChannelParameterSchema",
                 fdtDataTypeSchemaNS,
                 appIdSchemaNS,
                 xdrSchemaNS,
@@ -249,7 +250,7 @@ namespace EDSParser.Output
 
             outputWriter.WriteEndElement();
 
-            Writing.CloseBuffer(outputWriter);
+            CommonTools.CloseBuffer(outputWriter);
             processChannelsBuffers.Add(fdtId, outputBuffer.ToString());
         }
     }

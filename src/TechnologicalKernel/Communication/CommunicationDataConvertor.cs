@@ -3,8 +3,6 @@ using System.Xml;
 using System.Collections.Generic;
 using System.Text;
 using CommonTools.IO;
-using Reading = TechnologicalKernel.Shared.CommonTools;
-using Writing = TechnologicalKernel.Shared.CommonTools;
 
 namespace TechnologicalKernel.Communication
 {
@@ -107,7 +105,7 @@ namespace TechnologicalKernel.Communication
 			outputWriter.WriteAttributeString("writeAccess", _NS_FDT_DATATYPES_SCHEMA, "1");
 			
 			string protocolId = null;
-            XmlReader inputReader = Reading.CreateXmlReader(ps3ConnectionInfo, true, true, true);
+            XmlReader inputReader = CommonTools.CreateXmlReader(ps3ConnectionInfo, true, true, true);
 			bool channelExists = false;
 			while(inputReader.ReadToFollowing("Protocol"))
 			{
@@ -127,7 +125,7 @@ namespace TechnologicalKernel.Communication
 			{
 				outputWriter.WriteStartElement("ChannelReferences", _NS_FDT_DATATYPES_SCHEMA);
 				protocolId = null;
-				inputReader = Reading.CreateXmlReader(ps3ConnectionInfo, true, true, true);
+				inputReader = CommonTools.CreateXmlReader(ps3ConnectionInfo, true, true, true);
 				while(inputReader.ReadToFollowing("Protocol"))
 				{
 					protocolId = inputReader.GetAttribute("id");
@@ -144,7 +142,7 @@ namespace TechnologicalKernel.Communication
 				}
 				outputWriter.WriteEndElement();
 			}
-			inputReader = Reading.CreateXmlReader(ps3ConnectionInfo, true, true, true);
+			inputReader = CommonTools.CreateXmlReader(ps3ConnectionInfo, true, true, true);
 			while(inputReader.ReadToFollowing("Protocol"))
 			{
 				protocolId = inputReader.GetAttribute("id");
@@ -238,24 +236,24 @@ namespace TechnologicalKernel.Communication
 			if (inputReader.ReadToFollowing("OnlineCompareResult"))
 			{
                 inputReader.ReadStartElement();
-				XmlWriter writer = Writing.CreateXmlWriter(true, builder);
+				XmlWriter writer = CommonTools.CreateXmlWriter(true, builder);
 				KeyValuePair<string, string> pair = new KeyValuePair<string, string>(_NS_FDT_PREFIX, _NS_FDT_DATATYPES_SCHEMA);
-				Writing.StartBuffer(writer, "FDT", "x-schema:DTMOnlineCompareSchema.xml", pair);
+				CommonTools.StartBuffer(writer, "FDT", "x-schema:DTMOnlineCompareSchema.xml", pair);
 				switch (inputReader.Name)
 				{
                     case "CompareResult":
 						writer.WriteStartElement("CompareResult");
-						Writing.CopyAnAttribute(inputReader, writer, "result", "statusFlag");
+						CommonTools.CopyAnAttribute(inputReader, writer, "result", "statusFlag");
 						writer.WriteEndElement();
 						break;
                     case "CommunicationError":
 						writer.WriteStartElement("CommunicationError", _NS_FDT_DATATYPES_SCHEMA);
-						Writing.CopyAnAttribute(inputReader, writer, "errorType", "communicationError");
+						CommonTools.CopyAnAttribute(inputReader, writer, "errorType", "communicationError");
 						writer.WriteEndElement();
 						break;
 				}
 				
-				Writing.CloseBuffer(writer);
+				CommonTools.CloseBuffer(writer);
 			}
 			
 			return builder.ToString();
@@ -319,10 +317,10 @@ namespace TechnologicalKernel.Communication
 			string connectionId = arguments[0];
 
             StringBuilder builder = new StringBuilder(100);
-            XmlWriter writer = Writing.CreateXmlWriter(true, builder);
-            Writing.StartBuffer(writer, "OnConnectionAbortedArgs", null);
+            XmlWriter writer = CommonTools.CreateXmlWriter(true, builder);
+            CommonTools.StartBuffer(writer, "OnConnectionAbortedArgs", null);
             writer.WriteAttributeString("connectionId", connectionId);
-            Writing.CloseBuffer(writer);
+            CommonTools.CloseBuffer(writer);
 
 			return builder.ToString();
 		}

@@ -7,7 +7,6 @@ using CommonTools.IO;
 using Jigfdt.Fdt100;
 using TechnologicalKernel.Communication.Protocols;
 using TechnologicalKernel.DtmCore;
-using Reading = TechnologicalKernel.Shared.CommonTools;
 
 namespace TechnologicalKernel.Communication
 {
@@ -88,7 +87,7 @@ namespace TechnologicalKernel.Communication
 		
 		private void OnUploadFinished(string eventArgs)
 		{
-            XmlReader inputReader = Reading.CreateXmlReader(eventArgs, true, true, true);
+            XmlReader inputReader = CommonTools.CreateXmlReader(eventArgs, true, true, true);
 			inputReader.ReadToFollowing("UploadFinished");
 			string invokeId = inputReader.GetAttribute("invokeId");
 			bool success = Boolean.Parse(inputReader.GetAttribute("success"));
@@ -124,7 +123,7 @@ namespace TechnologicalKernel.Communication
 		{
             IDtmEvents dtmEvents = (IDtmEvents)fdt;
             
-            XmlReader inputReader = Reading.CreateXmlReader(eventArgs, true, true, true);
+            XmlReader inputReader = CommonTools.CreateXmlReader(eventArgs, true, true, true);
 			inputReader.ReadToFollowing("DownloadFinished");
 			string invokeId = inputReader.GetAttribute("invokeId");
 			bool success = Boolean.Parse(inputReader.GetAttribute("success"));
@@ -206,7 +205,7 @@ namespace TechnologicalKernel.Communication
 				string prepareToReleaseArg = fdtDtmDataConvertor.FromFdtDtmToPS3(CommunicationFormatId.PrepareToReleaseCurrentProtocolArgs);
 				string ack = servicesProvider.ExecuteInternalService("PrepareToReleaseCurrentProtocol", prepareToReleaseArg);
                 XmlReader inputReader = CommonTools.CreateXmlReader(filesManager, ack, true, true, true);
-				Reading.ReadToMandatoryElement(inputReader, "PrepareToReleaseCurrentProtocolRet");
+				CommonTools.ReadToMandatoryElement(inputReader, "PrepareToReleaseCurrentProtocolRet");
 				Boolean.TryParse(inputReader.GetAttribute("ready"), out readyToRelease);
 			}
 			return readyToRelease;
@@ -283,7 +282,7 @@ namespace TechnologicalKernel.Communication
 		private bool CheckIfUploadOrDownloadRequestNoError(string response, string rootElement)
 		{	
             bool result = false;
-            XmlReader inputReader = Reading.CreateXmlReader(response, true, true, true);
+            XmlReader inputReader = CommonTools.CreateXmlReader(response, true, true, true);
             if (inputReader.ReadToFollowing("Error"))
 			{
                 if (inputReader.GetAttribute("type") == "cancelled")
@@ -291,7 +290,7 @@ namespace TechnologicalKernel.Communication
                 }
 			else
 			{
-                XmlReader uploadRequest = Reading.CreateXmlReader(response, true, true, true);
+                XmlReader uploadRequest = CommonTools.CreateXmlReader(response, true, true, true);
                 if (uploadRequest.ReadToFollowing(rootElement))
                 {
 					result = Boolean.Parse(uploadRequest.GetAttribute("started"));

@@ -6,11 +6,11 @@ using System.Threading;
 using System.Xml;
 using Jigfdt.Fdt100;
 using KernelInterfaces.Architecture;
-using Reading = TechnologicalKernel.Shared.CommonTools;
-using Writing = TechnologicalKernel.Shared.CommonTools;
 
 namespace TechnologicalKernel.Communication
 {
+	using CommonTools = TechnologicalKernel.Shared.CommonTools;
+
 	/// <summary>
 	/// This class is the base implementation of the IFdtCommunicationEvents interface 
 	/// for the different protocol that can be used by the technological kernel. 
@@ -227,7 +227,7 @@ namespace TechnologicalKernel.Communication
 
 			if(File.Exists(path))
             {
-				XmlReader protocolConnectionInfo = Reading.CreateXmlReader(File.ReadAllText(path), true, true, true);
+				XmlReader protocolConnectionInfo = CommonTools.CreateXmlReader(File.ReadAllText(path), true, true, true);
 				res = SetDefaultTransferInfo(protocolConnectionInfo);
 				protocolConnectionInfo.Close();
 			}
@@ -247,7 +247,7 @@ namespace TechnologicalKernel.Communication
 			
 			if(inputReader.Name != "TransferConfig")
 			{
-				Reading.ReadToMandatoryElement(inputReader, "TransferConfig");
+				CommonTools.ReadToMandatoryElement(inputReader, "TransferConfig");
 				
 				// Default Retry Number
 				String did = inputReader.GetAttribute("DefaultRetryNumber");
@@ -428,7 +428,7 @@ namespace TechnologicalKernel.Communication
 			}
 			else
 			{
-				XmlReader fdtReader = Reading.CreateXmlReader(fdtResponse, true, true, true);
+				XmlReader fdtReader = CommonTools.CreateXmlReader(fdtResponse, true, true, true);
 
 				// Aller à la racine
 				fdtReader.ReadToFollowing("FDT");
@@ -442,11 +442,11 @@ namespace TechnologicalKernel.Communication
 				if(fdtReader.Name == "fdt:CommunicationError")
 				{
 					StringBuilder parameter = new StringBuilder();
-					XmlWriter writer = Writing.CreateXmlWriter(true, parameter);
-					Writing.StartBuffer(writer, "ComError", null);
-					Writing.CopyAnAttribute(fdtReader, writer, "communicationError", "errorType");
-					Writing.CopyAnAttributeIfExists(fdtReader, writer, "descriptor", "description");
-					Writing.CloseBuffer(writer);
+					XmlWriter writer = CommonTools.CreateXmlWriter(true, parameter);
+					CommonTools.StartBuffer(writer, "ComError", null);
+					CommonTools.CopyAnAttribute(fdtReader, writer, "communicationError", "errorType");
+					CommonTools.CopyAnAttributeIfExists(fdtReader, writer, "descriptor", "description");
+					CommonTools.CloseBuffer(writer);
 					
 					res = parameter.ToString();
 				}
@@ -468,7 +468,7 @@ namespace TechnologicalKernel.Communication
 			}
 			else
 			{
-				XmlReader reader = Reading.CreateXmlReader(fdtError, true, true, true);
+				XmlReader reader = CommonTools.CreateXmlReader(fdtError, true, true, true);
 				
 				if(reader.ReadToFollowing("fdt:CommunicationError"))
 				{

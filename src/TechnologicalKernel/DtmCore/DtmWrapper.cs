@@ -20,8 +20,6 @@ using UIMessagesLibrary;
 using UIMessagesLibrary.UISpecificMessages;
 using KernelInterfaces.Architecture;
 using ZallanexElectric.Cet.FrameDtm;
-using Reading = TechnologicalKernel.Shared.CommonTools;
-using Writing = TechnologicalKernel.Shared.CommonTools;
 using KernelInterfaces.Techno;
 using ZallanexPrivateControlInterface.Interop;
 
@@ -727,10 +725,10 @@ namespace TechnologicalKernel.DtmCore
         private string CreateDtmStateBuffer(DtmState previousState, DtmState newState, string errorMessage)
         {
             StringBuilder buffer = new StringBuilder();
-            XmlWriter xmlWriter = Writing.CreateXmlWriter(true, buffer);
+            XmlWriter xmlWriter = TechnologicalKernel.Shared.CommonTools.CreateXmlWriter(true, buffer);
 
             KeyValuePair<string, string> fdtDataTypesSchemaNamespace = new KeyValuePair<string, string>("fdt", "x-schema:FDTDataTypesSchema.xml");
-            Writing.StartBuffer(xmlWriter, "FDT", "x-schema:DTMStateSchema.xml", new KeyValuePair<string, string>[] { fdtDataTypesSchemaNamespace });
+            TechnologicalKernel.Shared.CommonTools.StartBuffer(xmlWriter, "FDT", "x-schema:DTMStateSchema.xml", new KeyValuePair<string, string>[] { fdtDataTypesSchemaNamespace });
             xmlWriter.WriteStartElement("DtmStateTransition");
 
             xmlWriter.WriteStartElement("PreviousState");
@@ -743,13 +741,13 @@ namespace TechnologicalKernel.DtmCore
 
             if (!String.IsNullOrEmpty(errorMessage))
             {
-                XmlReader errorBufferReader = Reading.CreateXmlReader(errorMessage, true, true, true, new string[0]);
+                XmlReader errorBufferReader = TechnologicalKernel.Shared.CommonTools.CreateXmlReader(errorMessage, true, true, true, new string[0]);
                 errorBufferReader.ReadToFollowing("CommunicationError", "x-schema:FDTDataTypesSchema.xml");
                 xmlWriter.WriteNode(errorBufferReader, false);
             }
 
             xmlWriter.WriteEndElement();
-            Writing.CloseBuffer(xmlWriter);
+            TechnologicalKernel.Shared.CommonTools.CloseBuffer(xmlWriter);
 
             return buffer.ToString();
         }

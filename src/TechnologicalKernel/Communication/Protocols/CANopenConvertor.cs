@@ -4,8 +4,6 @@ using System.Xml;
 using System.IO;
 using System.Text;
 using TechnologicalKernel.Shared;
-using Reading = TechnologicalKernel.Shared.CommonTools;
-using Writing = TechnologicalKernel.Shared.CommonTools;
 using EDSParser.EDS;
 using EDSParser;
 using CommonTools.IO;
@@ -173,43 +171,43 @@ namespace TechnologicalKernel.Communication.Protocols
             }
 
             StringBuilder sb = new StringBuilder();
-            XmlWriter outputWriter = Writing.CreateXmlWriter(
+            XmlWriter outputWriter = CommonTools.CreateXmlWriter(
                 /* buffer mode */ true,
                 sb);
 
-            Writing.StartBuffer(outputWriter, FDT_ROOT_ELT, O_COCOM_SCHEMA, this.dataTypeSchemaNS);
+            CommonTools.StartBuffer(outputWriter, FDT_ROOT_ELT, O_COCOM_SCHEMA, this.dataTypeSchemaNS);
 
             outputWriter.WriteStartElement("ConnectRequest");
 
             // Copy a mandatory attribute
-            Writing.CopyAnAttribute(
+            CommonTools.CopyAnAttribute(
                 ps3ComRequest,
                 outputWriter,
                 "nodeID",
                 "nodeID");
 
             // Copy an optional attribute
-            Writing.CopyAnAttributeIfExists(
+            CommonTools.CopyAnAttributeIfExists(
                 ps3ComRequest,
                 outputWriter,
                 "sdoTransmitId",
                 "sdoTransmitId");
 
             // Copy an optional attribute
-            Writing.CopyAnAttributeIfExists(
+            CommonTools.CopyAnAttributeIfExists(
                 ps3ComRequest,
                 outputWriter,
                 "sdoReceiveId",
                 "sdoReceiveId");
 
             // Copy an optional attribute
-            Writing.CopyAnAttributeIfExists(
+            CommonTools.CopyAnAttributeIfExists(
                 ps3ComRequest,
                 outputWriter,
                 "emcyCANId",
                 "emcyCANId");
 
-            Writing.CloseBuffer(outputWriter);
+            CommonTools.CloseBuffer(outputWriter);
 
             return sb.ToString();
         }
@@ -294,11 +292,11 @@ namespace TechnologicalKernel.Communication.Protocols
                 ps3DisconnectRequest.GetAttribute("communicationReference");
 
             StringBuilder sb = new StringBuilder();
-            XmlWriter outputWriter = Writing.CreateXmlWriter(
+            XmlWriter outputWriter = CommonTools.CreateXmlWriter(
                 /* buffer mode */ true,
                 sb);
 
-            Writing.StartBuffer(outputWriter, FDT_ROOT_ELT, O_COCOM_SCHEMA, dataTypeSchemaNS);
+            CommonTools.StartBuffer(outputWriter, FDT_ROOT_ELT, O_COCOM_SCHEMA, dataTypeSchemaNS);
 
             outputWriter.WriteStartElement("DisconnectRequest");
             outputWriter.WriteAttributeString(
@@ -306,7 +304,7 @@ namespace TechnologicalKernel.Communication.Protocols
                 communicationReference);
             outputWriter.WriteEndElement();
 
-            Writing.CloseBuffer(outputWriter);
+            CommonTools.CloseBuffer(outputWriter);
 
             return sb.ToString();
         }
@@ -320,7 +318,7 @@ namespace TechnologicalKernel.Communication.Protocols
             string communicationReference = fdtComResponse.GetAttribute("communicationReference");
 
             StringBuilder sb = new StringBuilder();
-            XmlWriter writer = Writing.CreateXmlWriter(
+            XmlWriter writer = CommonTools.CreateXmlWriter(
                 /* buffer mode */ true,
                 sb);
 
@@ -343,11 +341,11 @@ namespace TechnologicalKernel.Communication.Protocols
             }
 
             StringBuilder sb = new StringBuilder();
-            XmlWriter outputWriter = Writing.CreateXmlWriter(
+            XmlWriter outputWriter = CommonTools.CreateXmlWriter(
                 /* buffer mode */ true,
                 sb);
 
-            Writing.StartBuffer(outputWriter, "Abort", O_COCOM_SCHEMA);
+            CommonTools.StartBuffer(outputWriter, "Abort", O_COCOM_SCHEMA);
 
             CommonTools.CopyAnAttribute(
                 ps3Request,
@@ -373,37 +371,37 @@ namespace TechnologicalKernel.Communication.Protocols
             }
 
             StringBuilder sb = new StringBuilder();
-            XmlWriter outputWriter = Writing.CreateXmlWriter(
+            XmlWriter outputWriter = CommonTools.CreateXmlWriter(
                 /* buffer mode */ true,
                 sb);
 
-            Writing.StartBuffer(outputWriter, FDT_ROOT_ELT, O_COCOM_SCHEMA, dataTypeSchemaNS);
+            CommonTools.StartBuffer(outputWriter, FDT_ROOT_ELT, O_COCOM_SCHEMA, dataTypeSchemaNS);
 
             outputWriter.WriteStartElement("SDODownloadRequest");
 
             // Copy a mandatory attribute
-            Writing.CopyAnAttribute(
+            CommonTools.CopyAnAttribute(
                 ps3Request,
                 outputWriter,
                 "communicationReference",
                 "communicationReference");
 
             // Copy a mandatory attribute
-            Writing.CopyAnAttribute(
+            CommonTools.CopyAnAttribute(
                 ps3Request,
                 outputWriter,
                 "index",
                 "index");
 
             // Copy an optional attribute
-            Writing.CopyAnAttributeIfExists(
+            CommonTools.CopyAnAttributeIfExists(
                 ps3Request,
                 outputWriter,
                 "subIndex",
                 "subIndex");
 
             // Copy an optional attribute
-            Writing.CopyAnAttributeIfExists(
+            CommonTools.CopyAnAttributeIfExists(
                 ps3Request,
                 outputWriter,
                 "transferType",
@@ -413,7 +411,7 @@ namespace TechnologicalKernel.Communication.Protocols
                 _NS_FDT_DATATYPES_SCHEMA);
 
             ps3Request.ReadToFollowing("fdtCommunicationData");
-            Writing.CopyAnAttribute(ps3Request, outputWriter, "byteArray", "byteArray");
+            CommonTools.CopyAnAttribute(ps3Request, outputWriter, "byteArray", "byteArray");
 
             outputWriter.WriteEndElement();
 
@@ -432,20 +430,20 @@ namespace TechnologicalKernel.Communication.Protocols
             }
 
             StringBuilder sb = new StringBuilder();
-            XmlWriter outputWriter = Writing.CreateXmlWriter(
+            XmlWriter outputWriter = CommonTools.CreateXmlWriter(
                 /* buffer mode */ true,
                 sb);
 
-            Writing.StartBuffer(outputWriter, "CANSDODownloadResponse", null);
+            CommonTools.StartBuffer(outputWriter, "CANSDODownloadResponse", null);
 
             // Copy a mandatory attribute
-            Writing.CopyAnAttribute(
+            CommonTools.CopyAnAttribute(
                 fdtResponse,
                 outputWriter,
                 "communicationReference",
                 "communicationReference");
 
-            Writing.CloseBuffer(outputWriter);
+            CommonTools.CloseBuffer(outputWriter);
 
             return sb.ToString();
         }
@@ -458,37 +456,37 @@ namespace TechnologicalKernel.Communication.Protocols
             }
 
             StringBuilder sb = new StringBuilder();
-            XmlWriter outputWriter = Writing.CreateXmlWriter(
+            XmlWriter outputWriter = CommonTools.CreateXmlWriter(
                 /* buffer mode */ true,
                 sb);
 
-            Writing.StartBuffer(outputWriter, FDT_ROOT_ELT, O_COCOM_SCHEMA, dataTypeSchemaNS);
+            CommonTools.StartBuffer(outputWriter, FDT_ROOT_ELT, O_COCOM_SCHEMA, dataTypeSchemaNS);
 
             outputWriter.WriteStartElement("SDOUploadRequest");
 
             // Copy a mandatory attribute
-            Writing.CopyAnAttribute(
+            CommonTools.CopyAnAttribute(
                 ps3Request,
                 outputWriter,
                 "communicationReference",
                 "communicationReference");
 
             // Copy a mandatory attribute
-            Writing.CopyAnAttribute(
+            CommonTools.CopyAnAttribute(
                 ps3Request,
                 outputWriter,
                 "index",
                 "index");
 
             // Copy an optional attribute
-            Writing.CopyAnAttributeIfExists(
+            CommonTools.CopyAnAttributeIfExists(
                 ps3Request,
                 outputWriter,
                 "subIndex",
                 "subIndex");
 
             // Copy an optional attribute
-            Writing.CopyAnAttributeIfExists(
+            CommonTools.CopyAnAttributeIfExists(
                 ps3Request,
                 outputWriter,
                 "transferType",
@@ -509,17 +507,17 @@ namespace TechnologicalKernel.Communication.Protocols
             }
 
             StringBuilder sb = new StringBuilder();
-            XmlWriter outputWriter = Writing.CreateXmlWriter(
+            XmlWriter outputWriter = CommonTools.CreateXmlWriter(
                 /* buffer mode */ true,
                 sb);
 
-            Writing.StartBuffer(
+            CommonTools.StartBuffer(
                 outputWriter,
                 "CANSDOUploadResponse",
                 null);
 
             // Copy a mandatory attribute
-            Writing.CopyAnAttribute(
+            CommonTools.CopyAnAttribute(
                 fdtResponse,
                 outputWriter,
                 "communicationReference",
@@ -529,7 +527,7 @@ namespace TechnologicalKernel.Communication.Protocols
 
             outputWriter.WriteStartElement("fdtCommunicationData");
 
-            Writing.CopyAnAttribute(
+            CommonTools.CopyAnAttribute(
                 fdtResponse,
                 outputWriter,
                 "byteArray",
@@ -537,7 +535,7 @@ namespace TechnologicalKernel.Communication.Protocols
 
             outputWriter.WriteEndElement();
 
-            Writing.CloseBuffer(outputWriter);
+            CommonTools.CloseBuffer(outputWriter);
 
             return sb.ToString();
         }
@@ -777,7 +775,7 @@ namespace TechnologicalKernel.Communication.Protocols
 
                 if (!string.IsNullOrEmpty(parameterValues))
                 {
-                    XmlReader paramsReader = Reading.CreateXmlReader(parameterValues, true, true, true);
+                    XmlReader paramsReader = CommonTools.CreateXmlReader(parameterValues, true, true, true);
 
                     outputWriter.WriteStartElement("DeviceParamList", O_CANOPEN_PARAM_SCHEMA);
 
@@ -785,9 +783,9 @@ namespace TechnologicalKernel.Communication.Protocols
                     {
                         outputWriter.WriteStartElement("DeviceParam", O_CANOPEN_PARAM_SCHEMA);
 
-                        Writing.CopyAnAttribute(paramsReader, outputWriter, "index", "index");
-                        Writing.CopyAnAttribute(paramsReader, outputWriter, "subIndex", "subIndex");
-                        Writing.CopyAnAttribute(paramsReader, outputWriter, "value", "deviceParamValue");
+                        CommonTools.CopyAnAttribute(paramsReader, outputWriter, "index", "index");
+                        CommonTools.CopyAnAttribute(paramsReader, outputWriter, "subIndex", "subIndex");
+                        CommonTools.CopyAnAttribute(paramsReader, outputWriter, "value", "deviceParamValue");
 
                         outputWriter.WriteEndElement();
                     }
@@ -912,7 +910,7 @@ namespace TechnologicalKernel.Communication.Protocols
             
             outputWriter.WriteAttributeString("protocolId", protocolId);
 
-            Writing.CopyAnAttribute(
+            CommonTools.CopyAnAttribute(
                 fdtConnectionInfo,
                 outputWriter,
                 "canNodeID",
@@ -929,9 +927,9 @@ namespace TechnologicalKernel.Communication.Protocols
                 {
                     outputWriter.WriteStartElement("Param");
 
-                    Writing.CopyAnAttribute(fdtConnectionInfo, outputWriter, "index", "index");
-                    Writing.CopyAnAttribute(fdtConnectionInfo, outputWriter, "subIndex", "subIndex");
-                    Writing.CopyAnAttribute(fdtConnectionInfo, outputWriter, "deviceParamValue", "value");
+                    CommonTools.CopyAnAttribute(fdtConnectionInfo, outputWriter, "index", "index");
+                    CommonTools.CopyAnAttribute(fdtConnectionInfo, outputWriter, "subIndex", "subIndex");
+                    CommonTools.CopyAnAttribute(fdtConnectionInfo, outputWriter, "deviceParamValue", "value");
 
                     outputWriter.WriteEndElement();
                 }

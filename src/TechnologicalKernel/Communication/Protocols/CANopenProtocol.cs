@@ -8,9 +8,6 @@ using EDSParser.EDS;
 
 using TechnologicalKernel.Shared;
 
-
-using Writing = TechnologicalKernel.Shared.CommonTools;
-
 using Tools;
 
 namespace TechnologicalKernel.Communication.Protocols
@@ -174,9 +171,9 @@ namespace TechnologicalKernel.Communication.Protocols
            
             StringBuilder sb = new StringBuilder();
 
-            XmlWriter writer = Writing.CreateXmlWriter(true, sb);
+            XmlWriter writer = CommonTools.CreateXmlWriter(true, sb);
 
-            Writing.StartBuffer(writer, "GetParameters", null);
+            CommonTools.StartBuffer(writer, "GetParameters", null);
 
             foreach (var parameterToGet in parametersToGet)
             {
@@ -186,7 +183,7 @@ namespace TechnologicalKernel.Communication.Protocols
                 writer.WriteEndElement();
             }
 
-            Writing.CloseBuffer(writer);
+            CommonTools.CloseBuffer(writer);
 
             return communicationManager.servicesProvider.ExecuteInternalService("SystemGetParameters", sb.ToString());
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Text;
 using System.Xml;
-using Writing = TechnologicalKernel.Shared.CommonTools;
 
 
 namespace TechnologicalKernel.Communication.Protocols
@@ -574,9 +573,9 @@ internal class ModbusTCPConvertor : IProtocolConvertor
       XmlWriter output = TechnologicalKernel.Shared.CommonTools.CreateXmlWriter(true, outputBuffer);
       TechnologicalKernel.Shared.CommonTools.StartBuffer(output, "MBAddress", null);
       output.WriteAttributeString("protocolId", id);
-      Writing.CopyAnAttribute(fdtConnectionInfo, output, "tcpAddress", "ipaddress");
-      Writing.CopyAnAttribute(fdtConnectionInfo, output, "tcpPort", "tcpport");
-      Writing.CopyAnAttribute(fdtConnectionInfo, output, "slaveAddress", "unitid");
+      TechnologicalKernel.Shared.CommonTools.CopyAnAttribute(fdtConnectionInfo, output, "tcpAddress", "ipaddress");
+      TechnologicalKernel.Shared.CommonTools.CopyAnAttribute(fdtConnectionInfo, output, "tcpPort", "tcpport");
+      TechnologicalKernel.Shared.CommonTools.CopyAnAttribute(fdtConnectionInfo, output, "slaveAddress", "unitid");
       TechnologicalKernel.Shared.CommonTools.CloseBuffer(output);
       outputExpr = outputBuffer.ToString();
     }
