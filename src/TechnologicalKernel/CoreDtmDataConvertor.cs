@@ -124,7 +124,7 @@ namespace TechnologicalKernel
 
 				writer.WriteStartElement("FDTUserMessage");
 
-				if (nErrorLevel == 1)
+				if (nErrorLevel == (int)ErrorLevel.Warning)
 					writer.WriteAttributeString("messageType", "messageExclamation");
 				else
 					writer.WriteAttributeString("messageType", "messageStop");

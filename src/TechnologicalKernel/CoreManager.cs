@@ -82,12 +82,12 @@ namespace TechnologicalKernel
             "SetDeviceInfoRet", "accepted"));
         }
         else {
-          _ThrowError(2, "Cannot parse the return value of the 'SetDeviceInfo'");
+          _ThrowError(ErrorLevel.SaveAndUnload, "Cannot parse the return value of the 'SetDeviceInfo'");
           return false;
         }
         }
         catch (Exception) {
-          _ThrowError(2, "Cannot parse the return value of the 'SetDeviceInfo'");
+          _ThrowError(ErrorLevel.SaveAndUnload, "Cannot parse the return value of the 'SetDeviceInfo'");
           return false;
         }
       }
@@ -120,7 +120,7 @@ namespace TechnologicalKernel
           }
         }
         catch (Exception) {
-          _ThrowError(2, "Cannot parse the return value of the 'SetDeviceInfo'");
+          _ThrowError(ErrorLevel.SaveAndUnload, "Cannot parse the return value of the 'SetDeviceInfo'");
           success = false;
         }
       }
@@ -270,11 +270,11 @@ namespace TechnologicalKernel
 			}
 			catch (ServiceExecutionException e)
 			{
-				_ThrowError(2, e.Message);
+				_ThrowError(ErrorLevel.SaveAndUnload, e.Message);
 			}
 			catch (XmlException e)
 			{
-				_ThrowError(2, e.Message);
+				_ThrowError(ErrorLevel.SaveAndUnload, e.Message);
 			}
 			return result;
     }
@@ -292,7 +292,7 @@ namespace TechnologicalKernel
 			}
 			catch (Exception e)
 			{
-				_ThrowError(2, e.Message);
+				_ThrowError(ErrorLevel.SaveAndUnload, e.Message);
 			}
 			return result;
     }
@@ -400,8 +400,8 @@ namespace TechnologicalKernel
       return errorMessage;
     }
 
-    public static void _ThrowError(int errorLevel, string message) {
-      Trace.WriteLine("KI error, level " + errorLevel + " : " + message);
+    public static void _ThrowError(ErrorLevel errorLevel, string message) {
+      Trace.WriteLine("KI error, level " + (int)errorLevel + " : " + message);
     }
 
     public void SetSupportedFdtDtmVersion(string fdtVersion) {
@@ -424,9 +424,9 @@ namespace TechnologicalKernel
         result = fdtDtmDataConvertor.
           FromPS3ToFdtDtm(inputValues, CoreFormatId.DtmDocumentation);
       } catch (ServiceExecutionException e) {
-        _ThrowError(2, e.Message);
+        _ThrowError(ErrorLevel.SaveAndUnload, e.Message);
       } catch (XmlException e) {
-        _ThrowError(2, e.Message);
+        _ThrowError(ErrorLevel.SaveAndUnload, e.Message);
       }
       return result;
     }

@@ -68,7 +68,7 @@ namespace TechnologicalKernel
           result = ps3FormatsToDelegates[formatId](ps3Data);
         }
         catch (Exception e) {
-          CoreManager._ThrowError(2,
+          CoreManager._ThrowError(ErrorLevel.SaveAndUnload,
             "An error occured while converting the buffer. Format id = '" +
             Enum.GetName(formatId.GetType(), formatId) + "'.\r\n " +
             "Exception : " + e.ToString());
@@ -76,7 +76,7 @@ namespace TechnologicalKernel
         }
       }
       else {
-        CoreManager._ThrowError(1,
+        CoreManager._ThrowError(ErrorLevel.Warning,
           "Unable to find a convertor to Fdt/Dtm format for the format '" +
           Enum.GetName(formatId.GetType(), formatId) + "'");
         result = null;
@@ -96,7 +96,7 @@ namespace TechnologicalKernel
           result = fdtFormatsToDelegates[formatId](fdtDtmData);
         }
         catch (Exception e) {
-          CoreManager._ThrowError(2,
+          CoreManager._ThrowError(ErrorLevel.SaveAndUnload,
             "An error occured while converting the buffer. Format id = '" +
             Enum.GetName(formatId.GetType(), formatId) + "'.\r\n " +
             "Exception : " + e.ToString());
@@ -104,7 +104,7 @@ namespace TechnologicalKernel
         }
       }
       else {
-        CoreManager._ThrowError(2,
+        CoreManager._ThrowError(ErrorLevel.SaveAndUnload,
           "Unable to find a convertor to PS3 format for the format '" +
           Enum.GetName(formatId.GetType(), formatId) + "'");
         result = null;

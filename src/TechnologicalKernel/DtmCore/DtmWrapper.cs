@@ -499,7 +499,7 @@ namespace TechnologicalKernel.DtmCore
             }
             catch (System.Exception)
             {
-                CoreManager._ThrowError(3, "Cannot register the Dtm !");
+                CoreManager._ThrowError(ErrorLevel.FatalError, "Cannot register the Dtm !");
             }
         }
 
@@ -520,7 +520,7 @@ namespace TechnologicalKernel.DtmCore
             }
             catch (Exception)
             {
-                CoreManager._ThrowError(3, "Cannot unregister the Dtm !");
+                CoreManager._ThrowError(ErrorLevel.FatalError, "Cannot unregister the Dtm !");
             }
 
         }
@@ -1318,7 +1318,7 @@ namespace TechnologicalKernel.DtmCore
                 }
                 else
                 {
-                    CoreManager._ThrowError(3, "Unable to get saved data.");
+                    CoreManager._ThrowError(ErrorLevel.FatalError, "Unable to get saved data.");
                 }
 
                 ApplyNewStateFromDtmFunction(DtmFunctions.ComLoad);
@@ -1362,7 +1362,7 @@ namespace TechnologicalKernel.DtmCore
             }
             catch (KeyNotFoundException)
             {
-                CoreManager._ThrowError(2, "Cannot get serviceExecutor for'" + serviceId + "' in the current state.");
+                CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "Cannot get serviceExecutor for'" + serviceId + "' in the current state.");
                 return "";
             }
 
@@ -1376,14 +1376,14 @@ namespace TechnologicalKernel.DtmCore
                 }
                 else
                 {
-                    CoreManager._ThrowError(2, "Cannot launch service'" + serviceId + "' in the current state.");
+                    CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "Cannot launch service'" + serviceId + "' in the current state.");
                     serviceReturn = "";
                 }
             }
             catch (IndexOutOfRangeException)
             {
                 serviceReturn = "";
-                CoreManager._ThrowError(2, "Cannot get the service or the service executor.");
+                CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "Cannot get the service or the service executor.");
             }
 
             return serviceReturn;
@@ -1400,12 +1400,12 @@ namespace TechnologicalKernel.DtmCore
                 }
                 else
                 {
-                    CoreManager._ThrowError(2, "Cannot throw event :'" + eventId + "'");
+                    CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "Cannot throw event :'" + eventId + "'");
                 }
             }
             catch (KeyNotFoundException)
             {
-                CoreManager._ThrowError(2, "The event '" + eventId + "' is not supported.");
+                CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "The event '" + eventId + "' is not supported.");
             }
         }
 

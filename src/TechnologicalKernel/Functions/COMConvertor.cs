@@ -280,7 +280,7 @@ namespace TechnologicalKernel.Functions
             string convertedData = null;
             if (inputData.Count != 1)
             {
-                CoreManager._ThrowError(2, "Wrong inputData for the conversion of OpenScreenInModalWindowArgs.");
+                CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "Wrong inputData for the conversion of OpenScreenInModalWindowArgs.");
             }
             else
             {
@@ -293,7 +293,7 @@ namespace TechnologicalKernel.Functions
             string convertedData = null;
             if (inputData.Count != 1)
             {
-                CoreManager._ThrowError(2, "Wrong inputData for the conversion of OpenScreenInModalWindowArgs.");
+                CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "Wrong inputData for the conversion of OpenScreenInModalWindowArgs.");
             }
             else
             {
@@ -306,7 +306,7 @@ namespace TechnologicalKernel.Functions
             string convertedData = null;
             if (inputData.Count != 1)
             {
-                CoreManager._ThrowError(2, "Wrong inputData for the conversion of OpenScreenMessageArgs.");
+                CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "Wrong inputData for the conversion of OpenScreenMessageArgs.");
             }
             else
             {
@@ -429,7 +429,7 @@ namespace TechnologicalKernel.Functions
             string convertedData = null;
             if (inputData.Count != 1)
             {
-                CoreManager._ThrowError(2, "The inputData must only contain the SystemGUILabel.");
+                CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "The inputData must only contain the SystemGUILabel.");
             }
             else
             {
@@ -464,7 +464,7 @@ namespace TechnologicalKernel.Functions
             string outputData = null;
             if (inputData.Count != 1)
             {
-                CoreManager._ThrowError(2, "The inputData must contain one argument : the functions in the ps3 format.");
+                CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "The inputData must contain one argument : the functions in the ps3 format.");
             }
             else
             {
@@ -671,7 +671,7 @@ namespace TechnologicalKernel.Functions
             string convertedData = null;
             if (inputData.Count != 1)
             {
-                CoreManager._ThrowError(2, "");
+                CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "");
             }
             else
             {
@@ -693,7 +693,7 @@ namespace TechnologicalKernel.Functions
             string convertedData = null;
             if (inputData.Count != 1)
             {
-                CoreManager._ThrowError(2, "");
+                CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "");
             }
             else
             {
@@ -749,7 +749,7 @@ namespace TechnologicalKernel.Functions
             string funcReq = null;
             if (inputData.Count != 1)
             {
-                CoreManager._ThrowError(2, "inputData is not in the correct format.");
+                CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "inputData is not in the correct format.");
             }
             else
             {
@@ -775,7 +775,7 @@ namespace TechnologicalKernel.Functions
             string funcReq = null;
             if (inputData.Count != 1)
             {
-                CoreManager._ThrowError(2, "inputData is not in the correct format.");
+                CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "inputData is not in the correct format.");
             }
             else
             {

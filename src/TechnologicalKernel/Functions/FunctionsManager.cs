@@ -147,7 +147,7 @@ namespace TechnologicalKernel.Functions
             }
             if (functionId == null)
             {
-                CoreManager._ThrowError(3, "Unable to extract the functionId, from the functionCall buffer.");
+                CoreManager._ThrowError(ErrorLevel.FatalError, "Unable to extract the functionId, from the functionCall buffer.");
             }
 
             return functionId;
@@ -256,7 +256,7 @@ namespace TechnologicalKernel.Functions
             }
             if (functionId == null)
             {
-                CoreManager._ThrowError(2, "Function id of the finished function is null.");
+                CoreManager._ThrowError(ErrorLevel.SaveAndUnload, "Function id of the finished function is null.");
             }
 
             lock (invokeFunctionIds)
@@ -481,7 +481,7 @@ namespace TechnologicalKernel.Functions
                 else
                 {
                     ret = null;
-                    CoreManager._ThrowError(1, "Unknown service : " + serviceId.ToString());
+                    CoreManager._ThrowError(ErrorLevel.Warning, "Unknown service : " + serviceId.ToString());
                 }
             }
 
@@ -505,7 +505,7 @@ namespace TechnologicalKernel.Functions
             }
             else
             {
-                CoreManager._ThrowError(1, "Unknow event : " + eventId.ToString());
+                CoreManager._ThrowError(ErrorLevel.Warning, "Unknow event : " + eventId.ToString());
             }
         }
 

@@ -247,7 +247,7 @@ namespace TechnologicalKernel.Information
             catch (ArgumentException) 
             { 
                 resultat = CET_ALLREADY_SUBCRIBED;
-                CoreManager._ThrowError(1, "Unable to subscribe to this property.");
+                CoreManager._ThrowError(ErrorLevel.Warning, "Unable to subscribe to this property.");
             }
             return resultat;
         }
@@ -288,7 +288,7 @@ namespace TechnologicalKernel.Information
             catch (KeyNotFoundException)
             {
                 resultat = CET_NOT_SUBCRIBED;
-                CoreManager._ThrowError(1, "Unable to unsubscribe from this property.");
+                CoreManager._ThrowError(ErrorLevel.Warning, "Unable to unsubscribe from this property.");
             }
             return resultat;
         }
