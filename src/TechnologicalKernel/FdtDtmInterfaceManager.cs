@@ -69,7 +69,7 @@ namespace TechnologicalKernel
     /// <param name="akMessageExecutor">
     /// Flag of the application key messenger
     /// </param>
-    public void SetAKMessnger(IMessageExecutor akMessageExecutor)
+    public void SetAKMessenger(IMessageExecutor akMessageExecutor)
     {
         this.akMessenger = akMessageExecutor;
     }

@@ -313,7 +313,7 @@ namespace TechnologicalKernel.Communication
 		
 		public bool SetParameters(string fdtBuffer)
 		{
-			bool InstanceHaveCommuniChange = false;
+			bool communicationChanged = false;
 			if (!dtmWrapper.DataSetLockedByFdt && fdt.LockDataSet(systemTag))
 			{
 				
@@ -339,7 +339,7 @@ namespace TechnologicalKernel.Communication
 							{
 								inputReader.MoveToElement();
 								protocols[activeProtocolId].SetParameters(inputReader.ReadSubtree());
-								InstanceHaveCommuniChange = true;
+								communicationChanged = true;
 							}			
 						    }
 						}
@@ -352,7 +352,7 @@ namespace TechnologicalKernel.Communication
 				inputReader.Close();
 				fdt.UnlockDataSet(systemTag);
 			}
-			return InstanceHaveCommuniChange;
+			return communicationChanged;
 		}
 	
 		public void OnConnecting()

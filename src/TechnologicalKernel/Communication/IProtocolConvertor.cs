@@ -8,8 +8,8 @@ namespace TechnologicalKernel.Communication
         /// <summary>
         /// Converts a device identification read from the PS3 protocol to a device identification string respecting the FDT definition.
         /// </summary>
-        /// <param name="fromPS3DeviceIdentificationToFdt">The device identification string from PS3 FDT.</param>
-        string FromPS3DeviceIdentificationToFdt(string fromPS3DeviceIdentificationToFdt);
+        /// <param name="ps3DeviceIdentification">The device identification string from PS3 FDT.</param>
+        string FromPS3DeviceIdentificationToFdt(string ps3DeviceIdentification);
 
         //
         // Summary:

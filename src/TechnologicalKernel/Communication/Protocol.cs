@@ -89,7 +89,7 @@ namespace TechnologicalKernel.Communication
 		/// <summary>
 		/// Reference to the Ps3 communication manager.
 		/// </summary>
-		protected readonly CommunicationManager c;
+		protected readonly CommunicationManager communicationManager;
 		
 		/// <summary>
 		/// Object that signifies if the connection has been aborted or not.
@@ -157,7 +157,7 @@ namespace TechnologicalKernel.Communication
 		/// </summary>
 		/// <param name="transactionRequest">Xml data the TimeOut value is related to.</param> 
 		/// <returns>Retry number.</returns>
-		public abstract int GetDisonnectRetryNumber(String transactionRequest);
+		public abstract int GetDisconnectRetryNumber(String transactionRequest);
 
 		/// <summary>
 		/// Get the identifier of the communication DTM
@@ -205,7 +205,7 @@ namespace TechnologicalKernel.Communication
 		/// <param name="communicationManager">Reference to the communication manager.</param>
 		public Protocol(CommunicationDataConvertor convertor, IMessageExecutor akMessenger, String systemTag, CommunicationManager communicationManager)
 		{
-			this.c = communicationManager;
+			this.communicationManager = communicationManager;
 			this.convertor = convertor;
 			this.systemTag = systemTag;
 			messagesExecutor = akMessenger;
@@ -223,7 +223,7 @@ namespace TechnologicalKernel.Communication
 		protected TransferConfigParams ReadDefaultTransferConfig(String ConnectionInfoFile)
 		{
 			TransferConfigParams res = new TransferConfigParams();
-			String path = Path.Combine( c.FilesManager.DataFolderAbsolutePath, "./protocols/" + ConnectionInfoFile );
+			String path = Path.Combine( communicationManager.FilesManager.DataFolderAbsolutePath, "./protocols/" + ConnectionInfoFile );
 
 			if(File.Exists(path))
             {
@@ -507,7 +507,7 @@ namespace TechnologicalKernel.Communication
 			int retryNumber = GetConnectRetryNumber(connectionArgs);
 			int tempo = GetConnectTimeOut(connectionArgs);
 
-			c.OnConnecting();
+			communicationManager.OnConnecting();
 			String protocolId = GetProtocolId();
 			RequestResult result;
 
@@ -531,14 +531,14 @@ namespace TechnologicalKernel.Communication
 			if(result.success)
 			{
 				timeOutOccured = false;
-				c.OnConnectSucceed();
+				communicationManager.OnConnectSucceed();
 			}
 			else
 			{
-				c.OnConnectFailed(currentResponse);
+				communicationManager.OnConnectFailed(currentResponse);
 				if(result.timeOutOrRefused)
 				{
-					c.servicesProvider.ExecuteInternalService("NotifyCommunicationTimeout", result.errorDesc);
+					communicationManager.servicesProvider.ExecuteInternalService("NotifyCommunicationTimeout", result.errorDesc);
 				}
 			}
 
@@ -554,10 +554,10 @@ namespace TechnologicalKernel.Communication
 		{
 			String ps3Request = convertor.FromPS3ToFdtDtm( CommunicationFormatId.DisconnectRequest, disconnectionArgs);
 			RequestResult result;
-			int retryNumber = GetDisonnectRetryNumber(disconnectionArgs);
+			int retryNumber = GetDisconnectRetryNumber(disconnectionArgs);
 			int tempo = GetDisconnectTimeOut(disconnectionArgs);
 
-			c.OnDisconnecting();
+			communicationManager.OnDisconnecting();
 			
 			if(timeOutOccured)
 			{
@@ -579,14 +579,14 @@ namespace TechnologicalKernel.Communication
 
 			if(result.success)
 			{
-				c.OnDisconnectSucceed();
+				communicationManager.OnDisconnectSucceed();
 			}
 			else
 			{
-				c.OnDisconnectFailed(currentResponse);
+				communicationManager.OnDisconnectFailed(currentResponse);
 				if(result.timeOutOrRefused)
 				{
-					c.servicesProvider.ExecuteInternalService("NotifyCommunicationTimeout", result.errorDesc);
+					communicationManager.servicesProvider.ExecuteInternalService("NotifyCommunicationTimeout", result.errorDesc);
 				}
 			}
 
@@ -625,9 +625,9 @@ namespace TechnologicalKernel.Communication
 				if(result.timeOutOrRefused)
 				{
 					timeOutOccured = true;
-					c.OnDisconnecting();
-					c.OnDisconnectSucceed();
-					c.servicesProvider.ExecuteInternalService("NotifyCommunicationTimeout", result.errorDesc);
+					communicationManager.OnDisconnecting();
+					communicationManager.OnDisconnectSucceed();
+					communicationManager.servicesProvider.ExecuteInternalService("NotifyCommunicationTimeout", result.errorDesc);
 				}
 			}
 			else
@@ -665,7 +665,7 @@ namespace TechnologicalKernel.Communication
 		public virtual void SetParameters(XmlReader fdtDtmParameter)
 		{
 			String ps3ProtocolInfo = protocolConvertor.ToPs3ConnectionInfo(fdtDtmParameter);
-			c.SendInternalService("SetUserConnectionInfo", ps3ProtocolInfo);
+			communicationManager.SendInternalService("SetUserConnectionInfo", ps3ProtocolInfo);
 		}
 
 		/// <summary>
@@ -677,8 +677,8 @@ namespace TechnologicalKernel.Communication
 			connectionAborted.Set();
 			
 			String ps3Report = convertor.FromFdtDtmToPS3(CommunicationFormatId.OnAbortedConnection, communicationReference);
-			c.servicesProvider.ExecuteInternalService("OnConnectionAborted", ps3Report);
-			c.OnAbortCalled();
+			communicationManager.servicesProvider.ExecuteInternalService("OnConnectionAborted", ps3Report);
+			communicationManager.OnAbortCalled();
 		}
 		
 		/// <summary>

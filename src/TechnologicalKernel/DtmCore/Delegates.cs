@@ -8,7 +8,7 @@ namespace TechnologicalKernel.DtmCore
     internal delegate void PrepareToReleaseDel();
     internal delegate IInformationsProvider GetInformationProviderDel();
     internal delegate IInternalServicesProvider GetServiceProviderDel();
-    internal delegate string GetDataToSave();
-    internal delegate bool SetDataToSave(string dataToLoad);
+    internal delegate string GetDataToSaveDel();
+    internal delegate bool SetDataToLoadDel(string dataToLoad);
     internal delegate IAKUIMessaging GetUIMessengerProviderDel();
 }

@@ -73,7 +73,7 @@ namespace TechnologicalKernel.DtmCore
         private string archiLayerPath;
         private string supportedFdtDtmVersion;
         private string softwareVersion;
-        private IMessageExecutor akMessager;
+        private IMessageExecutor akMessenger;
         protected CommonTools.IO.FilesManager filesManager;
         private const string IMPORT_EXPORT_FORMAT = "ImportExportFormat";
         private IDtmEvents dtmEvents;
@@ -908,11 +908,11 @@ namespace TechnologicalKernel.DtmCore
                 this.servicesProvider = this.archiLayer.GetServiceProvider();
                 this.informationsProvider = this.archiLayer.GetInformationProvider();
                 this.uiMessenger = this.archiLayer.GetUIMessengerProvider();
-                this.akMessager = this.uiMessenger as IMessageExecutor;
+                this.akMessenger = this.uiMessenger as IMessageExecutor;
                 foreach (FdtDtmInterfaceManager manager in this.managers)
                 {
                     manager.SetIntServicesProvider(this.servicesProvider);
-                    manager.SetAKMessnger(this.akMessager);
+                    manager.SetAKMessenger(this.akMessenger);
                 }
                 this.informationManager.SetInformationProvider(this.informationsProvider);
 
@@ -1005,7 +1005,7 @@ namespace TechnologicalKernel.DtmCore
                     foreach (FdtDtmInterfaceManager manager in this.managers)
                     {
                         manager.SetIntServicesProvider(null);
-                        manager.SetAKMessnger(null);
+                        manager.SetAKMessenger(null);
 
 
                     }

@@ -362,11 +362,11 @@ namespace TechnologicalKernel.Functions
         /// Method to compute when loads an HMI screen to the FDT/DTM Kernel.
         /// </summary>
         /// <param name="functionId">The functionId of the HMI to load.</param>
-        /// <param name="controSize">The returned control Size specified by the HMI.</param>
+        /// <param name="controlSize">The returned control Size specified by the HMI.</param>
         /// <returns>True if the HMI loading is successful.</returns>
-        public bool LoadUseOfScreen(string functionId, out System.Drawing.Size controSize)
+        public bool LoadUseOfScreen(string functionId, out System.Drawing.Size controlSize)
         {
-            controSize = new System.Drawing.Size(700, 500);
+            controlSize = new System.Drawing.Size(700, 500);
 
             bool result = false;
             string serviceId;
@@ -388,7 +388,7 @@ namespace TechnologicalKernel.Functions
                 XmlReader xmlReader = TechnologicalKernel.Shared.CommonTools.CreateXmlReader(filesManager, ps3ServiceRet, true, true, true);
                 xmlReader.ReadToFollowing("GetServiceIdRet");
                 serviceId = xmlReader.GetAttribute("serviceId");
-                result = servicesProvider.GetGraphicalServiceScreen(serviceId, out controSize);
+                result = servicesProvider.GetGraphicalServiceScreen(serviceId, out controlSize);
             }
             return result;
         }
@@ -564,18 +564,18 @@ namespace TechnologicalKernel.Functions
         public bool ExitApplication(string invokeId)
         {
             bool exited = false;
-            ApplicationForm windowToColse = null;
+            ApplicationForm windowToClose = null;
             if (windows.ContainsKey(invokeId))
             {
-                windowToColse = windows[invokeId];
-                if (windowToColse.CanClose())
+                windowToClose = windows[invokeId];
+                if (windowToClose.CanClose())
                 {
-                    windowToColse.CloseApplicationForm();
+                    windowToClose.CloseApplicationForm();
                     OnWindowclosed(windows[invokeId], null);
                     windows.Remove(invokeId);
                     exited = true;
-                    if (windowToColse.applicationThread != Thread.CurrentThread)
-                        windowToColse.applicationThread.Join();
+                    if (windowToClose.applicationThread != Thread.CurrentThread)
+                        windowToClose.applicationThread.Join();
                 }
             }
             return exited;

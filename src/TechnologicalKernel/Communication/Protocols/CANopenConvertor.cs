@@ -65,12 +65,12 @@ namespace TechnologicalKernel.Communication.Protocols
         
         #region IProtocolConvertor Members
 
-        public string FromPS3DeviceIdentificationToFdt(string fromPS3DeviceIdentificationToFdt)
+        public string FromPS3DeviceIdentificationToFdt(string ps3DeviceIdentification)
         {
             KeyValuePair<string, string> myConstNamespaceFromDeviceIdent = new KeyValuePair<string, string>(O_CODEVICE_PREFIX, O_CODEVICE_SCHEMA);
             KeyValuePair<string, string> myConstNamespaceFromDeviceType = new KeyValuePair<string, string>("DeviceType", O_CODEVICE_TYPE_SCHEMA);
             StringBuilder sb = new StringBuilder();
-            XmlReader xmlr = CommonTools.CreateXmlReader(filesManager, fromPS3DeviceIdentificationToFdt, true, true, true);
+            XmlReader xmlr = CommonTools.CreateXmlReader(filesManager, ps3DeviceIdentification, true, true, true);
 
             xmlr.ReadToFollowing("DeviceType");
             xmlr.ReadToFollowing("RegExpr");

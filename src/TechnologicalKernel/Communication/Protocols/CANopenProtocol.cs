@@ -38,7 +38,6 @@ namespace TechnologicalKernel.Communication.Protocols
 
         Protocol.TransferConfigParams CanOpenConfigParams;
 
-        private CommunicationManager communicationManager;
         private bool edsChanged;
         private readonly Dictionary<string, ComRequestExecutor> executors;
 
@@ -53,8 +52,6 @@ namespace TechnologicalKernel.Communication.Protocols
             this.executors.Add(ABORT_REQUEST, this.DoAbort);
             this.edsChanged = false;
             
-            this.communicationManager = communicationManager;
-
             CanOpenConfigParams = ReadDefaultTransferConfig(CAN_OPEN_CONNECTION_INFO_FILE);
         }
 
@@ -68,7 +65,7 @@ namespace TechnologicalKernel.Communication.Protocols
             return CanOpenConfigParams.defaultConnectRetryNumber;
         }
 
-        public override int GetDisonnectRetryNumber(string transactionRequest)
+        public override int GetDisconnectRetryNumber(string transactionRequest)
         {
             return CanOpenConfigParams.defaultDisconnectRetryNumber;
         }

@@ -60,14 +60,14 @@ namespace TechnologicalKernel.Communication.Protocols
         /// <summary>
         /// Generates FDT IdentificationObject from a Modbus read device identification response.
         /// </summary>
-        /// <param name="fromPS3DeviceIdentificationToFdt">PS3 device identification data as a string</param>
+        /// <param name="ps3DeviceIdentification">PS3 device identification data as a string</param>
         /// <returns>FDT IdObject result as a string</returns>
-        public string FromPS3DeviceIdentificationToFdt(string fromPS3DeviceIdentificationToFdt)
+        public string FromPS3DeviceIdentificationToFdt(string ps3DeviceIdentification)
         {
             KeyValuePair<string, string> devTypeIdentMetaData = new KeyValuePair<string, string>(O_MBDEVICE_PREFIX, O_MBDEVICE_SCHEMA);
             KeyValuePair<string, string> devIdentMetaData = new KeyValuePair<string, string>(O_MBIDENT_PREFIX, O_MBIDENT_SCHEMA);
             StringBuilder output = new StringBuilder();
-            XmlReader inputReader = CommonTools.CreateXmlReader(filesManager, fromPS3DeviceIdentificationToFdt, true, true, true, Path.Combine(filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/Internal/App/GetSupportedDevicesByModbusRet.xsd"));
+            XmlReader inputReader = CommonTools.CreateXmlReader(filesManager, ps3DeviceIdentification, true, true, true, Path.Combine(filesManager.DataFolderAbsolutePath, "./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/Internal/App/GetSupportedDevicesByModbusRet.xsd"));
             XmlWriter outputWriter = CommonTools.CreateXmlWriter(true, output);
 
             if (inputReader.ReadToFollowing("GetSupportedDevicesByModbusRet"))

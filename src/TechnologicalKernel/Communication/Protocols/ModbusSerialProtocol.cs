@@ -37,8 +37,6 @@ namespace TechnologicalKernel.Communication.Protocols
 
         Protocol.TransferConfigParams ModbusConfigParams;
 
-        private CommunicationManager communicationManager;
-
         private readonly Dictionary<string, ComRequestExecutor> executors;
 
         public ModbusSerialProtocol(CommunicationDataConvertor convertor, KernelInterfaces.Architecture.IMessageExecutor akMessenger, string systemTag, CommunicationManager communicationManager)
@@ -55,8 +53,6 @@ namespace TechnologicalKernel.Communication.Protocols
             this.executors.Add(ABORT_REQUEST, this.DoAbort);
             this.executors.Add(DIAGNOSTIC_REQUEST, this.DoTransaction);
             
-            this.communicationManager = communicationManager;
-
             ModbusConfigParams = ReadDefaultTransferConfig(MODBUS_CONNECTION_INFO_FILE);
         }
 
@@ -70,7 +66,7 @@ namespace TechnologicalKernel.Communication.Protocols
             return ModbusConfigParams.defaultConnectRetryNumber;
         }
 
-        public override int GetDisonnectRetryNumber(string transactionRequest)
+        public override int GetDisconnectRetryNumber(string transactionRequest)
         {
             return ModbusConfigParams.defaultDisconnectRetryNumber;
         }

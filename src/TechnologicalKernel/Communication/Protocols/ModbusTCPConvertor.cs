@@ -89,14 +89,14 @@ internal class ModbusTCPConvertor : IProtocolConvertor
 
   #region Public methods
 
-  public string FromPS3DeviceIdentificationToFdt(string fromPS3DeviceIdentificationToFdt)
+  public string FromPS3DeviceIdentificationToFdt(string ps3DeviceIdentification)
   {
     KeyValuePair<string, string> mbdeviceNS = new KeyValuePair<string, string>(O_MBDEVICE_PREFIX, O_MBDEVICE_SCHEMA);
     KeyValuePair<string, string> mbidentNS = new KeyValuePair<string, string>(O_MBIDENT_PREFIX, O_MBIDENT_SCHEMA);
 
     StringBuilder buffer = new StringBuilder();
     XmlReader xmlReader = TechnologicalKernel.Shared.CommonTools.CreateXmlReader(filesManager,
-      fromPS3DeviceIdentificationToFdt, true, true, true,
+      ps3DeviceIdentification, true, true, true,
         Path.Combine(filesManager.DataFolderAbsolutePath, @"./data/Schemas/DtmFmk/Interface_DD_TL/DDTechnoInt/Services/Internal/App/GetSupportedDevicesByModbusRet.xsd"));
     XmlWriter xmlOutput = TechnologicalKernel.Shared.CommonTools.CreateXmlWriter(true, buffer);
 

@@ -62,7 +62,7 @@ namespace TechnologicalKernel.Communication.Protocols
             return ModbusConfigParams.defaultConnectRetryNumber;
         }
 
-        public override int GetDisonnectRetryNumber(string transactionRequest)
+        public override int GetDisconnectRetryNumber(string transactionRequest)
         {
             return ModbusConfigParams.defaultDisconnectRetryNumber;
         }
@@ -75,7 +75,7 @@ namespace TechnologicalKernel.Communication.Protocols
         public override Int32 GetConnectTimeOut(String connectArgs)
         {
             //Connect-Request
-            XmlReader reader = CommonTools.CreateXmlReader(c.FilesManager, connectArgs, true, true, true, new string[0]);
+            XmlReader reader = CommonTools.CreateXmlReader(communicationManager.FilesManager, connectArgs, true, true, true, new string[0]);
             reader.Read();
             if (XmlNodeType.XmlDeclaration == reader.NodeType) reader.Read();
             //On récupère le timeout
@@ -86,7 +86,7 @@ namespace TechnologicalKernel.Communication.Protocols
         public override Int32 GetDisconnectTimeOut(String disconnectArgs)
         {
             //Disconnect-Request
-            XmlReader reader = CommonTools.CreateXmlReader(c.FilesManager, disconnectArgs, true, true, true, new string[0]);
+            XmlReader reader = CommonTools.CreateXmlReader(communicationManager.FilesManager, disconnectArgs, true, true, true, new string[0]);
             reader.Read();
             if (XmlNodeType.XmlDeclaration == reader.NodeType) reader.Read();
             //On récupère le timeout
@@ -97,7 +97,7 @@ namespace TechnologicalKernel.Communication.Protocols
         public override Int32 GetTransactionTimeOut(String transactionRequest)
         {
             //Transaction-Request
-            XmlReader reader = CommonTools.CreateXmlReader(c.FilesManager, transactionRequest, true, true, true, new string[0]);
+            XmlReader reader = CommonTools.CreateXmlReader(communicationManager.FilesManager, transactionRequest, true, true, true, new string[0]);
             reader.Read();
             if (XmlNodeType.XmlDeclaration == reader.NodeType) reader.Read();
             //On récupère le timeout
@@ -108,7 +108,7 @@ namespace TechnologicalKernel.Communication.Protocols
       	public override String ExecuteComRequest(string argument)
         {
             // determination du type du resquest
-            XmlReader reader = CommonTools.CreateXmlReader(c.FilesManager, argument, true, true, true, new string[0]);
+            XmlReader reader = CommonTools.CreateXmlReader(communicationManager.FilesManager, argument, true, true, true, new string[0]);
             reader.Read();
             if (XmlNodeType.XmlDeclaration == reader.NodeType) reader.Read();
             String typeRequest = reader.Name;
@@ -117,7 +117,7 @@ namespace TechnologicalKernel.Communication.Protocols
 
         protected override IProtocolConvertor InstanciateConvertor()
         {
-            return new ModbusTCPConvertor(this, c.FilesManager, systemTag, c);
+            return new ModbusTCPConvertor(this, communicationManager.FilesManager, systemTag, communicationManager);
         }
 
         public override void OnTopologyChanged(string eventsArgs, string absolutDataPath)
