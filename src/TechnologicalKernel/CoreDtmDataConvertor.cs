@@ -13,8 +13,6 @@ namespace TechnologicalKernel
 {
 	partial class CoreDtmDataConvertor : FdtDtmDataConvertor
 	{
-		private FilesManager filesManager;
-
 		public CoreDtmDataConvertor(FilesManager filesManager, string systemTag)
 			: base(filesManager, systemTag)
 		{
@@ -25,8 +23,6 @@ namespace TechnologicalKernel
 
             fdtFormatsToDelegates.Add(CoreFormatId.DeviceInfo, ToPs3DeviceInfo);
 			fdtFormatsToDelegates.Add(CoreFormatId.UserInfo, ToPs3UserInfo);
-
-            this.filesManager = filesManager;
 		}
 
 		#region FDT Conversions

@@ -90,8 +90,7 @@ namespace TechnologicalKernel
     /// </returns>
     public string SendInternalService(string serviceId, string arguments)
     {
-      return (string)
-        (servicesProvider.ExecuteInternalService(serviceId, arguments));
+      return servicesProvider.ExecuteInternalService(serviceId, arguments);
     }
 
     public abstract string ExecuteExternalService(string serviceId,

@@ -1178,8 +1178,6 @@ namespace TechnologicalKernel.DtmCore
 
         public string GetActiveXProgId(string functionCall)
         {
-            DateTime startTime = DateTime.Now;
-
             string activeXProgId = string.Empty;
 
             if (this.CanLaunchFunction(DtmFunctions.GetActiveXProgId))
@@ -1191,8 +1189,6 @@ namespace TechnologicalKernel.DtmCore
                 {
                     activeXProgId = this.GetActiveXProgId();
                 }
-
-                TimeSpan timeSpent = DateTime.Now - startTime;                
 
                 HMIActiveX.height = finalUiSize.Height;
                 HMIActiveX.width = finalUiSize.Width;
@@ -1881,7 +1877,6 @@ namespace TechnologicalKernel.DtmCore
 
 
         public bool translating = false;
-        private bool activeProtocolIdSet = false;
         private bool load = false;
 
         public void CallOnParameterChanged()
@@ -1994,8 +1989,7 @@ namespace TechnologicalKernel.DtmCore
 
             for (ushort i = 0; i < requestMessages.Length; i++)
             {
-                KernelInterfaces.Techno.UiRequestMessage requestMessage = (KernelInterfaces.Techno.UiRequestMessage)((IDTMUIMessaging.UIComMessage)comRequests[i]).Deserialize();
-                requestMessages[i] = requestMessage;
+                requestMessages[i] = (KernelInterfaces.Techno.UiRequestMessage)comRequests[i].Deserialize();
             }
             return uiMessenger.BeginSendMessages(requestMessages, callbackSendCompleteDelegate, asyncState);
         }
@@ -2081,8 +2075,7 @@ namespace TechnologicalKernel.DtmCore
             {
                 for (ushort i = 0; i < eventComMessages.Length; i++)
                 {
-                    IDTMUIMessaging.UIComMessage eventComMessage = new IDTMUIMessaging.UIComMessage(eventMessages[i]);
-                    eventComMessages[i] = eventComMessage;
+                    eventComMessages[i] = new IDTMUIMessaging.UIComMessage(eventMessages[i]);
                 }
                 foreach (KeyValuePair<string, IDTMUIMessaging.IDtmUICallbackMessaging> callbackMessenger in this.uiCallbackMessengerList)
                 {

@@ -700,8 +700,6 @@ namespace TechnologicalKernel.Communication.Protocols
 
         private void WritePDOMapping(XmlWriter outputWriter, CANIndex pdoMappingParameter, EDSFile edsFile)
         {
-            bool started = false;
-
             string number0 = pdoMappingParameter.GetCANobject(0).GetAttribute("DefaultValue", lastNodeId);
             if (string.IsNullOrEmpty(number0) == false)
             {
@@ -712,7 +710,6 @@ namespace TechnologicalKernel.Communication.Protocols
                     outputWriter.WriteStartElement("PDOMapping", O_CANOPEN_PARAM_SCHEMA);
                     outputWriter.WriteAttributeString("index", pdoMappingParameter.Index.ToString());
                     outputWriter.WriteAttributeString("pdoMappingValueSubIndex0", nbEntries.ToString());
-                    started = true;
                     for (uint subIndex = 1; subIndex <= nbEntries; subIndex++)
                     {
                         CANobject currentSubParam = pdoMappingParameter.GetCANobject(subIndex);
@@ -725,16 +722,16 @@ namespace TechnologicalKernel.Communication.Protocols
                         uint refIndex = (pdoMappingParameterValue & 0xFFFF0000u) >> 16;
                         uint refSubIndex = (pdoMappingParameterValue & 0xFF00u) >> 8;
 
-                        List<string> sensVarrefs = edsFile.GetCANobject(refIndex, refSubIndex).GetLinkedProcessChannels();
+                        List<string> channelReferences = edsFile.GetCANobject(refIndex, refSubIndex).GetLinkedProcessChannels();
 
-                        if (sensVarrefs.Count > 0)
+                        if (channelReferences.Count > 0)
                         {
                             outputWriter.WriteStartElement("ChannelReferences", _NS_FDT_DATATYPES_SCHEMA);
 
-                            foreach (string sensVarref in sensVarrefs)
+                            foreach (string channelReference in channelReferences)
                             {
                                 outputWriter.WriteStartElement("ChannelReference", _NS_FDT_DATATYPES_SCHEMA);
-                                outputWriter.WriteAttributeString("idref", sensVarref);
+                                outputWriter.WriteAttributeString("idref", channelReference);
                                 outputWriter.WriteEndElement();
                             }
 
