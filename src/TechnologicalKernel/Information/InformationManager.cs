@@ -171,12 +171,12 @@ namespace TechnologicalKernel.Information
             string localPropId;
 
             //Checking if the propID contains a domain prefix
-            String[] testId = propID.Split(new string[] { DOMAIN_ID_SEPARATOR }, StringSplitOptions.RemoveEmptyEntries);
+            String[] idParts = propID.Split(new string[] { DOMAIN_ID_SEPARATOR }, StringSplitOptions.RemoveEmptyEntries);
             //If the id has a domain name, we check if it's the local one or not
-            if (testId.Length == 2)
+            if (idParts.Length == 2)
             {
-                localPropId = testId[1];
-                if (DomainIsTheLocalOne(testId[0]) == false)
+                localPropId = idParts[1];
+                if (DomainIsTheLocalOne(idParts[0]) == false)
                 {
                     //The domain name is not the local one (SoMax)
                     value = null;
