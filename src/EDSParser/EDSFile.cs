@@ -70,8 +70,8 @@ namespace EDSParser
         /// <value>The EDS version specification.</value>
         public String EdsVersionSpecification
         {
-            get;
-            set;
+            get { return edsVersionSpecification; }
+            set { edsVersionSpecification = value; }
         }
 
         /// <summary>

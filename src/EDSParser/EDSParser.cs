@@ -45,7 +45,10 @@ namespace EDSParser
 
             EDSFile edsFile = new EDSFile();
 
-            BuildEDSFile(edsFile, streamReader);
+            using (streamReader)
+            {
+                BuildEDSFile(edsFile, streamReader);
+            }
 
             return edsFile;
         }

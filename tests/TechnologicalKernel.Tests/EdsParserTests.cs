@@ -23,6 +23,7 @@ namespace TechnologicalKernel.Tests
             Assert.Equal(new uint[] { 0x1000, 0x1018 }, eds.ObjectsDictionary.Keys);
             Assert.Equal("134217818", eds.GetCANobject(0x1018, 1).GetAttribute("DefaultValue", 0));
             Assert.Equal("Number of entries", eds.GetCANobject(0x1018, 0).GetAttribute("ParameterName", 0));
+            using (File.Open(Path.Combine(files.DataFolderAbsolutePath, "data", "drive.eds"), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
         }
     }
 }
