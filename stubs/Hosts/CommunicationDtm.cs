@@ -2,7 +2,7 @@
 // The device keeps Modbus holding registers and CANopen objects; write requests change them, read and upload requests
 // return them, and an address it does not hold gets an FDT CommunicationError. Every request is answered later,
 // on another thread, through the IFdtCommunicationEvents handed to ConnectRequest; a request before it is refused,
-// and one that lacks what the device reads gets a CommunicationError.
+// and one that lacks what the device reads, or a connect to a device that is not reachable, gets a CommunicationError.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,6 +31,8 @@ namespace Hosts
         public readonly List<string> Requests = new List<string>();
         /// <summary>When false, requests are accepted and never answered.</summary>
         public bool Answering = true;
+        /// <summary>When false, connect requests are answered with a CommunicationError.</summary>
+        public bool Reachable = true;
 
         private IFdtCommunicationEvents events;
         private int connections;
@@ -56,7 +58,8 @@ namespace Hosts
             events = callback;
             Receive(request);
             string reference = "connection" + Interlocked.Increment(ref connections);
-            Answer(() => events.OnConnectResponse(invokeId, Response(new XElement("ConnectResponse", new XAttribute("communicationReference", reference)))));
+            XElement response = Reachable ? new XElement("ConnectResponse", new XAttribute("communicationReference", reference)) : Error("The device does not answer");
+            Answer(() => events.OnConnectResponse(invokeId, Response(response)));
             return true;
         }
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using Hosts;
 using TechnologicalKernel.DtmCore;
 using Xunit;
@@ -149,6 +150,15 @@ namespace TechnologicalKernel.Tests
             Assert.Equal(3, device.Requests.FindAll(r => r == "ReadHoldingRegistersReq").Count - 1);
             Assert.Equal("Protocol : Timeout occured ...", Kernel.AK.Last("NotifyCommunicationTimeout"));
             Assert.Equal("OnOnlineStateChanged(Drive1, False)", frame.CallsTo("OnOnlineStateChanged")[1]);
+
+            frame = new Frame();
+            Dtm refused = Kernel.Start(frame);
+            refused.InitNew(Kernel.DeviceType);
+            refused.Config(Kernel.UserInfo("maintenance"));
+            refused.SetCommunication(new CommunicationDtm(CommunicationDtm.ModbusSerial) { Reachable = false });
+            refused.SetParameters("", BusInformation(CommunicationDtm.ModbusSerial, "<mb:ModbusSerial slaveAddress=\"3\" />"));
+            Assert.Contains("description=\"The device does not answer\"", refused.ExecuteExternalService("ComRequest", "<MBConnectRequest address='3' timeOut='2000' />"));
+            Assert.Contains("<fdt:CommunicationError communicationError=\"deviceError\" descriptor=\"The device does not answer\" />", frame.CallsTo("OnStateChanged").Last());
         }
     }
 }

@@ -156,6 +156,19 @@ namespace TechnologicalKernel.Tests
             messaging.DtmSpecificEventOccured += e => events = e;
             dtm.OnEventMessagesOccured(new[] { new UiEventMessage { Content = "fault" } });
             Assert.Equal("fault", events.Single().Content);
+
+            int received = 0;
+            messaging.DtmSpecificEventOccured += e => received++;
+            dtm.RegisterUICallbackMessaging(new DisconnectedScreen());
+            dtm.OnEventMessagesOccured(new[] { new UiEventMessage { Content = "overheat" } });
+            Assert.Equal(1, received);
+        }
+
+        private class DisconnectedScreen : IDTMUIMessaging.IDtmUICallbackMessaging
+        {
+            public string Id { get { return "disconnected"; } }
+            public void DtmEventOccured(IDTMUIMessaging.IUIComMessage[] eventComMessages) { throw new InvalidOperationException("not connected"); }
+            public void DtmAsynchronousResponseOccured(IDTMUIMessaging.IUIComMessage eventComMessages) { throw new InvalidOperationException("not connected"); }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using Hosts;
 using Jigfdt.Fdt100;
 using TechnologicalKernel.DtmCore;
@@ -105,6 +106,8 @@ namespace TechnologicalKernel.Tests
             Assert.Matches("<PDOAddress cobId=\"\\d+\" bitOffset=\"16\" />", energy);
             object speed = "Speed";
             Assert.Contains("Speed", channels.get_Item(ref speed).GetChannelParameters("", CommunicationDtm.ModbusTCP));
+            Assert.Contains("<Param index=\"8192\" subIndex=\"1\" />", Kernel.AK.Last("SystemGetParameters"));
+            Assert.DoesNotContain("index=\"7167\"", Kernel.AK.Last("SystemGetParameters"));
         }
 
         [Fact]
@@ -128,6 +131,14 @@ namespace TechnologicalKernel.Tests
                 ConnectionInfo("", "", "<CANConnectionInfo nodeId=\"5\" />"), Kernel.Service("SystemEDSFileProvider", "data/drive.eds"));
             Assert.DoesNotContain("ChannelReference", noPdo.GetParameters(""));
             Assert.Equal(0, noPdo.GetChannels().Count);
+
+            Dtm twiceSpeed = Kernel.Configured(new Frame(), CommunicationDtm.ModbusTCP,
+                ConnectionInfo("<MBAddress address=\"3\" />", "<MBAddress ipaddress=\"127.0.0.1\" tcpport=\"502\" unitid=\"1\" />", ""),
+                Kernel.Service("SystemEDSFileProvider", "data/drive.eds"), Kernel.Service("GetModbusTCPChannels", Channels.Replace("</ModbusTCPChannels>", Channels.Substring(19))));
+            Task<string> parameters = Task.Run(() => twiceSpeed.GetParameters(""));
+            Assert.True(parameters.Wait(10000));
+            Assert.Contains("<mb:ModbusTCP tcpAddress=\"127.0.0.1\" tcpPort=\"502\" slaveAddress=\"1\" />", parameters.Result);
+            Assert.DoesNotContain("ChannelReference", parameters.Result);
         }
     }
 }

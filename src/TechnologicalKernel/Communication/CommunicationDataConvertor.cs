@@ -111,7 +111,7 @@ namespace TechnologicalKernel.Communication
 			{
 				protocolId = inputReader.GetAttribute("id");
 				inputReader.Read();
-				while (!inputReader.IsStartElement())
+				while (!inputReader.IsStartElement() && !inputReader.EOF)
 				{
 					inputReader.Read();	
 				}
@@ -130,7 +130,7 @@ namespace TechnologicalKernel.Communication
 				{
 					protocolId = inputReader.GetAttribute("id");
 					inputReader.Read();
-					while (!inputReader.IsStartElement())
+					while (!inputReader.IsStartElement() && !inputReader.EOF)
 					{
 						inputReader.Read();	
 					}
@@ -147,12 +147,12 @@ namespace TechnologicalKernel.Communication
 			{
 				protocolId = inputReader.GetAttribute("id");
 				inputReader.Read();
-				while (!inputReader.IsStartElement())
+				while (!inputReader.IsStartElement() && !inputReader.EOF)
 				{
 					inputReader.Read();	
 				}
 				
-				if (protocolConvertors.ContainsKey(protocolId))
+				if (protocolConvertors.ContainsKey(protocolId) && !inputReader.EOF)
 				{
 					protocolConvertors[protocolId].AppendConnectionInfo(outputWriter, inputReader.ReadSubtree());
 				}
@@ -255,6 +255,7 @@ namespace TechnologicalKernel.Communication
 				
 				CommonTools.CloseBuffer(writer);
 			}
+			inputReader.Close();
 			
 			return builder.ToString();
 		}

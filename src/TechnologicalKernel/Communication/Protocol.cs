@@ -334,6 +334,11 @@ namespace TechnologicalKernel.Communication
 			/// The response of the COM Dtm once the request has been processed.
 			/// </summary>
 			public string result;
+
+			/// <summary>
+			/// The FDT report of the COM Dtm, kept for the failure handlers.
+			/// </summary>
+			public string fdtResponse;
 		}
 		#endregion
 
@@ -400,6 +405,7 @@ namespace TechnologicalKernel.Communication
 			// Nettoyer les variables
 			lock (currentRequestParamsLocker)
 			{
+				r.fdtResponse = currentResponse;
 				currentRequestParams = null;
 				currentResponse = null;
 			}
@@ -535,7 +541,7 @@ namespace TechnologicalKernel.Communication
 			}
 			else
 			{
-				communicationManager.OnConnectFailed(currentResponse);
+				communicationManager.OnConnectFailed(result.fdtResponse);
 				if(result.timeOutOrRefused)
 				{
 					communicationManager.servicesProvider.ExecuteInternalService("NotifyCommunicationTimeout", result.errorDesc);
@@ -583,7 +589,7 @@ namespace TechnologicalKernel.Communication
 			}
 			else
 			{
-				communicationManager.OnDisconnectFailed(currentResponse);
+				communicationManager.OnDisconnectFailed(result.fdtResponse);
 				if(result.timeOutOrRefused)
 				{
 					communicationManager.servicesProvider.ExecuteInternalService("NotifyCommunicationTimeout", result.errorDesc);

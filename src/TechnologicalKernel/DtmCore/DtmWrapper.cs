@@ -67,8 +67,8 @@ namespace TechnologicalKernel.DtmCore
         private IInternalServicesProvider servicesProvider = null;
         private Dictionary<string, FdtDtmInterfaceManager> extServiceExecutors;
         private Dictionary<string, FdtDtmInterfaceManager> eventExecutors;
-        private readonly System.Collections.Generic.Dictionary<string, IDTMUIMessaging.IDtmUICallbackMessaging> uiCallbackMessengerList = new System.Collections.Generic.Dictionary<string, IDTMUIMessaging.IDtmUICallbackMessaging>();
-        private readonly System.Collections.Generic.Dictionary<string, KernelInterfaces.Techno.INoComUICallBackMessaging> uiCallbackNoComMessengerList = new System.Collections.Generic.Dictionary<string, KernelInterfaces.Techno.INoComUICallBackMessaging>();
+        private readonly System.Collections.Generic.IDictionary<string, IDTMUIMessaging.IDtmUICallbackMessaging> uiCallbackMessengerList = new System.Collections.Concurrent.ConcurrentDictionary<string, IDTMUIMessaging.IDtmUICallbackMessaging>();
+        private readonly System.Collections.Generic.IDictionary<string, KernelInterfaces.Techno.INoComUICallBackMessaging> uiCallbackNoComMessengerList = new System.Collections.Concurrent.ConcurrentDictionary<string, KernelInterfaces.Techno.INoComUICallBackMessaging>();
 
         private string archiLayerPath;
         private string supportedFdtDtmVersion;
@@ -515,7 +515,7 @@ namespace TechnologicalKernel.DtmCore
                 {
                     regKey.DeleteSubKey("{036D1491-387B-11D4-86E1-00E0987270B9}");
                     regKey.DeleteSubKey("{036D1490-387B-11D4-86E1-00E0987270B9}");
-             
+                    regKey.Close();
                 }
             }
             catch (Exception)
@@ -2079,12 +2079,18 @@ namespace TechnologicalKernel.DtmCore
                 }
                 foreach (KeyValuePair<string, IDTMUIMessaging.IDtmUICallbackMessaging> callbackMessenger in this.uiCallbackMessengerList)
                 {
-                    if (callbackMessenger.Value != null)
+                    try
                     {
-                        callbackMessenger.Value.DtmEventOccured(eventComMessages);
+                        if (callbackMessenger.Value != null)
+                        {
+                            callbackMessenger.Value.DtmEventOccured(eventComMessages);
+                        }
                     }
-                    // not necessary to unregister automatically the callback messenger, since it will return an exception that
-                    // indicate the client is not connected anymore.
+                    catch (Exception)
+                    {
+                        // not necessary to unregister automatically the callback messenger, since it will return an exception that
+                        // indicate the client is not connected anymore.
+                    }
                 }
             }
             //Not supposed to support IDTMUIMessaging
@@ -2124,13 +2130,18 @@ namespace TechnologicalKernel.DtmCore
 
                     foreach (KeyValuePair<string, IDTMUIMessaging.IDtmUICallbackMessaging> callbackMessenger in this.uiCallbackMessengerList)
                     {
-                        if (callbackMessenger.Value != null)
+                        try
                         {
-                            callbackMessenger.Value.DtmAsynchronousResponseOccured(asyncResponseMessage);
+                            if (callbackMessenger.Value != null)
+                            {
+                                callbackMessenger.Value.DtmAsynchronousResponseOccured(asyncResponseMessage);
+                            }
                         }
-
-                        // not necessary to unregister automatically the callback messenger, since it will return an exception that
-                        // indicate the client is not connected anymore.
+                        catch (Exception)
+                        {
+                            // not necessary to unregister automatically the callback messenger, since it will return an exception that
+                            // indicate the client is not connected anymore.
+                        }
 
                     }
                 }

@@ -484,6 +484,7 @@ namespace TechnologicalKernel.Functions
                     }
                 }
                 outputWriter.WriteEndElement();
+                ps3Reader.Close();
 
                 outputWriter.Close();
                 outputData = soutputBuilder.ToString();
@@ -724,6 +725,7 @@ namespace TechnologicalKernel.Functions
             // ResultStatus
             string resultStatus = inFdt.GetAttribute("resultStatus");
             outPs3.WriteAttributeString("status", resultStatus);
+            inFdt.Close();
             outPs3.WriteEndElement();
             outPs3.Close();
             return outPs3Str.ToString();
@@ -740,6 +742,7 @@ namespace TechnologicalKernel.Functions
             string funcId = inFdt.GetAttribute("func:functionId");
             outPs3.WriteAttributeString("functionId", funcId);
             CommonTools.CopyAnAttributeIfExists(inFdt, outPs3, "ops:operationPhase", "operationPhase");
+            inFdt.Close();
             outPs3.WriteEndElement();
             outPs3.Close();
             return outPs3Str.ToString();

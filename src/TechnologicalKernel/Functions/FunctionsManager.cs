@@ -263,8 +263,9 @@ namespace TechnologicalKernel.Functions
             {
                 try
                 {
-                dtmEvents.OnInvokedFunctionFinished(invokeFunctionIds[functionId], success);
+                string invokeId = invokeFunctionIds[functionId];
                 invokeFunctionIds.Remove(functionId);
+                dtmEvents.OnInvokedFunctionFinished(invokeId, success);
             }
                 catch (ExecutionEngineException)
                 {
@@ -474,15 +475,12 @@ namespace TechnologicalKernel.Functions
 
             else if (serviceId.CompareTo("OpenScreenInEmbbeddedWindow") == 0)
             {
-                if (serviceId.CompareTo("OpenScreenInEmbbeddedWindow") == 0)
-                {
-                    ret = OpenScreenEmbeddedDlg(serviceArgs);
-                }
-                else
-                {
-                    ret = null;
-                    CoreManager._ThrowError(ErrorLevel.Warning, "Unknown service : " + serviceId.ToString());
-                }
+                ret = OpenScreenEmbeddedDlg(serviceArgs);
+            }
+            else
+            {
+                ret = null;
+                CoreManager._ThrowError(ErrorLevel.Warning, "Unknown service : " + serviceId.ToString());
             }
 
             return ret;
@@ -537,15 +535,21 @@ namespace TechnologicalKernel.Functions
             string functionCall = (string)parametersArray[1];
             string windowTitle = (string)parametersArray[2];
 
-            if (windows.ContainsKey(invokeId))
+            ApplicationForm newWindow = null;
+            lock (windows)
             {
-                windows[invokeId].BringToFront();
+                if (windows.ContainsKey(invokeId))
+                {
+                    windows[invokeId].BringToFront();
+                }
+                else
+                {
+                    newWindow = new ApplicationForm();
+                    windows.Add(invokeId, newWindow);
+                }
             }
-            else
+            if (newWindow != null)
             {
-                ApplicationForm newWindow = new ApplicationForm();
-                windows.Add(invokeId, newWindow);
-
                 newWindow.Text = windowTitle;
                 newWindow.FormClosed += new FormClosedEventHandler(OnWindowclosed);
                 newWindow.Closing += new System.ComponentModel.CancelEventHandler(newWindow_Closing);
@@ -565,14 +569,20 @@ namespace TechnologicalKernel.Functions
         {
             bool exited = false;
             ApplicationForm windowToClose = null;
-            if (windows.ContainsKey(invokeId))
+            lock (windows)
             {
-                windowToClose = windows[invokeId];
+                windows.TryGetValue(invokeId, out windowToClose);
+            }
+            if (windowToClose != null)
+            {
                 if (windowToClose.CanClose())
                 {
                     windowToClose.CloseApplicationForm();
-                    OnWindowclosed(windows[invokeId], null);
-                    windows.Remove(invokeId);
+                    OnWindowclosed(windowToClose, null);
+                    lock (windows)
+                    {
+                        windows.Remove(invokeId);
+                    }
                     exited = true;
                     if (windowToClose.applicationThread != Thread.CurrentThread)
                         windowToClose.applicationThread.Join();

@@ -120,6 +120,7 @@ namespace TechnologicalKernel.Functions
                     }
                     catch (Exception)
                     {
+                        ResumeLayout(false);
                     }
                 }
                 return result;
@@ -170,10 +171,9 @@ namespace TechnologicalKernel.Functions
                     parent.PerformLayout();
                     
                     result          = true;
-                    
-                    ResumeLayout(false);
-                    PerformLayout();
                 }
+                ResumeLayout(false);
+                PerformLayout();
 
                 return result;
             }
@@ -228,6 +228,7 @@ namespace TechnologicalKernel.Functions
                             result                      = screenProvider.BeforeCloseHMI();
                             if (result == false)
                             {
+                                _prepareToReleaseCalled = result;
                                 return result;      // Release screen return False. Function mustn't be stopped.
                             }
                         }
@@ -261,6 +262,7 @@ namespace TechnologicalKernel.Functions
                     }
                     catch (Exception)
                     {
+                        result                      = false;
                     }
 
                     _prepareToReleaseCalled         = result;
@@ -329,7 +331,7 @@ namespace TechnologicalKernel.Functions
             protected override void Dispose(bool disposing)
             {
                 disposeCalled = true;
-                if (!_prepareToReleaseCalled)
+                if (disposing && !_prepareToReleaseCalled)
                 {
                     PrepareToRelease();
                 }

@@ -751,7 +751,7 @@ namespace TechnologicalKernel.Communication.Protocols
 
             foreach (KeyValuePair<uint, CANIndex> paramPair in edsFile.ObjectsDictionary)
             {
-                if (paramPair.Key < 0x1BFFu)
+                if (paramPair.Key <= 0x1BFFu)
                     continue;
 
                 foreach (KeyValuePair<uint, CANobject> subParamPair in paramPair.Value)

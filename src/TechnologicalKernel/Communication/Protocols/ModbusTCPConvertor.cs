@@ -532,6 +532,8 @@ internal class ModbusTCPConvertor : IProtocolConvertor
     }
     catch (Exception)
     {
+      channels = null;
+      CoreManager._ThrowError(ErrorLevel.Warning, "Cannot parse the Modbus TCP channels.");
     }
 
     return channels;
