@@ -134,7 +134,7 @@ namespace TechnologicalKernel.Tests
 
             Dtm twiceSpeed = Kernel.Configured(new Frame(), CommunicationDtm.ModbusTCP,
                 ConnectionInfo("<MBAddress address=\"3\" />", "<MBAddress ipaddress=\"127.0.0.1\" tcpport=\"502\" unitid=\"1\" />", ""),
-                Kernel.Service("SystemEDSFileProvider", "data/drive.eds"), Kernel.Service("GetModbusTCPChannels", Channels.Replace("</ModbusTCPChannels>", Channels.Substring(19))));
+                Kernel.Service("SystemEDSFileProvider", "data/drive.eds"), Kernel.Service("GetModbusTCPChannels", Channels.Replace("</ModbusTCPChannels>", Channels.Substring("<ModbusTCPChannels>".Length))));
             Task<string> parameters = Task.Run(() => twiceSpeed.GetParameters(""));
             Assert.True(parameters.Wait(10000));
             Assert.Contains("<mb:ModbusTCP tcpAddress=\"127.0.0.1\" tcpPort=\"502\" slaveAddress=\"1\" />", parameters.Result);
